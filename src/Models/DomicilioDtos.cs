@@ -24,21 +24,12 @@ public class DomicilioSaveAddressRequest
     public string? AddressRemark { get; set; }
 }
 
-public class DomicilioSubmitOrderRequest
+public class DomicilioSubmitOrderRequest : DomicilioSaveAddressRequest
 {
-    public string? Token { get; set; }
-    public string? Email { get; set; }
-    public int AddressId { get; set; }
-    public int ZoneId { get; set; }
-    public string? PostCode { get; set; }
-    public string? StreetName { get; set; }
-    public string? StreetNo { get; set; }
-    public string? AddressText { get; set; }
-    public string? AddressRemark { get; set; }
     public string? Phone { get; set; }
     public string? CustomerName { get; set; }
     public string OrderType { get; set; } = "";
-    public List<QrCartItemDto> Items { get; set; } = new();
+    public List<PendingItemDto> Items { get; set; } = new();
 }
 
 public class DomicilioDeleteAddressRequest

@@ -85,26 +85,12 @@ public class QrCartLineDto
     public string AllergenCodes { get; set; } = "";
 }
 
-/// <summary>QR 购物车 / Domicilio 订单里的一行菜品。</summary>
-public class QrCartItemDto
-{
-    public int ProductId { get; set; }
-    public decimal Qty { get; set; }
-    public string? CondimentText { get; set; }
-    public decimal CondimentAmount { get; set; }
-    public bool IsComboMain { get; set; }
-    public string? ComboLocalId { get; set; }
-    public string? ComboParentLocalId { get; set; }
-    public string? ComboGroupName { get; set; }
-    public decimal ComboExtraPrice { get; set; }
-}
-
 public class QrCartAddRequest
 {
     public int DeskId { get; set; }
     public int HoldId { get; set; }
     public string? ClientKey { get; set; }
-    public List<QrCartItemDto> Items { get; set; } = new();
+    public List<PendingItemDto> Items { get; set; } = new();
 }
 
 public class QrCartUpdateQtyRequest
