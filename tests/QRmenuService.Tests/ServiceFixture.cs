@@ -24,6 +24,7 @@ public sealed class ServiceFixture : IAsyncLifetime
         _sql = new TdsServer(new SqlEngine(db, Path.Combine(AppContext.BaseDirectory, "seed.sql")));
         ConnectionString = $"Server=127.0.0.1,{_sql.Start(0)};Database=Obsaren;User Id=sa;Password=standin;";
         File.WriteAllText(Path.Combine(ExeDir, "dbconfig"), ConnectionString);
+        Directory.CreateDirectory(Path.Combine(ExeDir, "Data"));
         foreach (var f in new[] { "obsaren-settings.json", "qr_cart_cleanup.date" })
             File.Delete(Path.Combine(ExeDir, "Data", f));
         _app = Program.BuildWebApp(["--urls", "http://127.0.0.1:0"]);

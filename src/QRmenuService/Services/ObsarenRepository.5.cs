@@ -373,7 +373,7 @@ ORDER BY ISNULL(a.IsDefault,0) DESC, a.AddressID DESC", p => p.AddWithValue("@e"
             });
             return id;
         }
-        var sameDay = await QueryTx(conn, tx, "SELECT TOP 1 CustomerID FROM dbo.DomicilioCustomer WHERE Phone=@p ORDER BY CustomerID DESC", p => p.AddWithValue("@p", phone));
+        var sameDay = await QueryTx(conn, tx, "SELECT TOP 1 CustomerID FROM dbo.DomicilioCustomer WHERE Phone=@p AND ISNULL(Email,'')='' ORDER BY CustomerID DESC", p => p.AddWithValue("@p", phone));
         var same = sameDay.FirstOrDefault();
         if (same != null)
         {

@@ -1,0 +1,57 @@
+using System.Net;
+using Microsoft.Data.SqlClient;
+
+namespace QRmenuService.Tests;
+
+public class SettingsTests(ServiceFixture f)
+{
+    [Fact]
+    public async Task DbConfig_IsReadAsConnectionStringAndAsKeyValueLinesWithBase64Password()
+    {
+        var path = Path.Combine(ServiceFixture.ExeDir, "dbconfig");
+        var server = new SqlConnectionStringBuilder(f.ConnectionString).DataSource;
+        try
+        {
+            foreach (var text in new[]
+            {
+                $"Data Source={server};Initial Catalog=Obsaren;User ID=sa;Password=standin;",
+                $"# Obsaren\nServer={server}\nDatabase=Obsaren\nUid=sa\nPwd={Convert.ToBase64String("standin"u8.ToArray())}\n",
+            })
+            {
+                File.WriteAllText(path, text);
+                var s = await f.Get("/api/settings");
+                Assert.Equal(server, s.GetProperty("sqlServer").GetString());
+                Assert.Equal("Obsaren", s.GetProperty("database").GetString());
+                Assert.Equal("sa", s.GetProperty("user").GetString());
+                Assert.Equal("standin", s.GetProperty("password").GetString());
+                Assert.Equal("连接成功：Obsaren", await f.Http.GetStringAsync("/api/db/test", TestContext.Current.CancellationToken));
+            }
+        }
+        finally { File.WriteAllText(path, f.ConnectionString); }
+    }
+
+    [Fact]
+    public async Task PrinterSettings_AreSavedAndReadBackMergedWithAppsettings()
+    {
+        var file = Path.Combine(ServiceFixture.ExeDir, "Data", "obsaren-settings.json");
+        var before = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            var res = await f.Post("/api/settings", new { budgetPrinterIp = "127.0.0.1", budgetPrinterPort = 9300, paperWidthMm = 58, timeoutSeconds = 30 });
+            Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+
+            var s = await f.Get("/api/settings");
+            Assert.Equal("127.0.0.1", s.GetProperty("budgetPrinterIp").GetString());
+            Assert.Equal(9300, s.GetProperty("budgetPrinterPort").GetInt32());
+            Assert.Equal(58, s.GetProperty("paperWidthMm").GetInt32());
+            // connection options stay those of appsettings, the server that of dbconfig
+            Assert.Equal(8, s.GetProperty("timeoutSeconds").GetInt32());
+            Assert.True(s.GetProperty("trustServerCertificate").GetBoolean());
+            Assert.Equal(new SqlConnectionStringBuilder(f.ConnectionString).DataSource, s.GetProperty("sqlServer").GetString());
+        }
+        finally
+        {
+            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
+        }
+    }
+}
