@@ -14,18 +14,7 @@ public class DomicilioJobsTests(ServiceFixture f)
     private const string Submit = "/api/domicilio/orders/submit";
     private const string NoLogin = "请先使用邮箱验证码登录。";
 
-    /// <summary>Sets QR settings for the body and puts the previous ones back afterwards.</summary>
-    private async Task WithConfig(Action<JsonObject> set, Func<Task> body)
-    {
-        var old = JsonNode.Parse(await f.Http.GetStringAsync("/api/qr/config"))!.AsObject();
-        var cfg = old.DeepClone().AsObject();
-        set(cfg);
-        Assert.True((await f.Post("/api/qr/config", cfg)).IsSuccessStatusCode);
-        try { await body(); }
-        finally { await f.Post("/api/qr/config", old); }
-    }
-
-    private Task WithSmtp(Func<Task> body) => WithConfig(c =>
+    private Task WithSmtp(Func<Task> body) => f.WithQrConfig(c =>
     {
         c["smtpHost"] = "127.0.0.1";
         c["smtpPort"] = Smtp.Configuration.Port;
@@ -52,26 +41,11 @@ public class DomicilioJobsTests(ServiceFixture f)
         string token = "";
         await WithSmtp(async () =>
         {
-            await Ok("/api/domicilio/send-code", new { email });
+            await f.Ok("/api/domicilio/send-code", new { email });
             var code = Regex.Match(await Mail(email), @"\d{6}").Value;
-            token = (await Ok("/api/domicilio/verify-code", new { email, code })).GetProperty("token").GetString()!;
+            token = (await f.Ok("/api/domicilio/verify-code", new { email, code })).GetProperty("token").GetString()!;
         });
         return token;
-    }
-
-    private async Task<JsonElement> Ok(string path, object? body = null)
-    {
-        var res = await f.Post(path, body);
-        var text = await res.Content.ReadAsStringAsync();
-        Assert.True(res.IsSuccessStatusCode, $"{path}: {(int)res.StatusCode} {text}");
-        return JsonDocument.Parse(text).RootElement;
-    }
-
-    private async Task Refused(string message, string path, object? body = null)
-    {
-        var res = body == null ? await f.Http.GetAsync(path) : await f.Post(path, body);
-        Assert.Equal(HttpStatusCode.BadRequest, res.StatusCode);
-        Assert.Equal(message, await res.Content.ReadAsStringAsync());
     }
 
     /// <summary>The POS closes the orders' bills, so their temporary desks leave the waiters' floor plan (shared by all tests).</summary>
@@ -91,14 +65,14 @@ public class DomicilioJobsTests(ServiceFixture f)
 
         await WithSmtp(async () =>
         {
-            Assert.Equal(300, (await Ok("/api/domicilio/send-code", new { email = " Login16@Example.com " })).GetProperty("expiresInSeconds").GetInt32());
+            Assert.Equal(300, (await f.Ok("/api/domicilio/send-code", new { email = " Login16@Example.com " })).GetProperty("expiresInSeconds").GetInt32());
             var code = Regex.Match(await Mail("login16@example.com"), @"código de verificación es: (\d{6})").Groups[1].Value;
-            var login = await Ok("/api/domicilio/verify-code", new { email = "login16@example.com", code });
+            var login = await f.Ok("/api/domicilio/verify-code", new { email = "login16@example.com", code });
             Assert.Matches("^[0-9a-f]{64}$", S(login, "token"));
             var customer = login.GetProperty("customer");
             Assert.Equal(("login16@example.com", 0), (S(customer, "email"), customer.GetProperty("customerId").GetInt32()));
 
-            Assert.Equal("owner@example.com", S(await Ok("/api/domicilio/test-smtp"), "sentTo"));
+            Assert.Equal("owner@example.com", S(await f.Ok("/api/domicilio/test-smtp"), "sentTo"));
             Assert.StartsWith("SMTP test OK", await Mail("owner@example.com"));
         });
     }
@@ -106,21 +80,21 @@ public class DomicilioJobsTests(ServiceFixture f)
     [Fact]
     public async Task DomicilioLogin_RefusesBadAddressNoSmtpQuickResendAndWrongOrUsedCode()
     {
-        await Refused("邮箱格式不正确。", "/api/domicilio/send-code", new { email = "no-at-sign" });
-        await WithConfig(c => { c["smtpHost"] = ""; c["receiveEmail"] = ""; }, async () =>
+        await f.Refused("邮箱格式不正确。", "/api/domicilio/send-code", new { email = "no-at-sign" });
+        await f.WithQrConfig(c => { c["smtpHost"] = ""; c["receiveEmail"] = ""; }, async () =>
         {
-            await Refused("后台未设置 SMTP 邮箱验证码参数。", "/api/domicilio/send-code", new { email = "nosmtp16@example.com" });
-            await Refused("请先设置收件邮箱。", "/api/domicilio/test-smtp", new { });
+            await f.Refused("后台未设置 SMTP 邮箱验证码参数。", "/api/domicilio/send-code", new { email = "nosmtp16@example.com" });
+            await f.Refused("请先设置收件邮箱。", "/api/domicilio/test-smtp", new { });
         });
         await WithSmtp(async () =>
         {
             const string email = "resend16@example.com";
-            await Ok("/api/domicilio/send-code", new { email });
-            await Refused("验证码已发送，请 60 秒后再试。", "/api/domicilio/send-code", new { email });
+            await f.Ok("/api/domicilio/send-code", new { email });
+            await f.Refused("验证码已发送，请 60 秒后再试。", "/api/domicilio/send-code", new { email });
             var code = Regex.Match(await Mail(email), @"\d{6}").Value;
-            await Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email, code = code == "000000" ? "000001" : "000000" });
-            await Ok("/api/domicilio/verify-code", new { email, code });
-            await Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email, code });
+            await f.Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email, code = code == "000000" ? "000001" : "000000" });
+            await f.Ok("/api/domicilio/verify-code", new { email, code });
+            await f.Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email, code });
         });
     }
 
@@ -132,15 +106,15 @@ public class DomicilioJobsTests(ServiceFixture f)
 
         const string email = "customer17@example.com";
         var token = await Login(email);
-        var id = (await Ok("/api/domicilio/addresses/save", new { token, email, zoneId = 3, streetName = "Calle Alcalá", streetNo = "12", addressRemark = "2º B" })).GetProperty("addressId").GetInt32();
+        var id = (await f.Ok("/api/domicilio/addresses/save", new { token, email, zoneId = 3, streetName = "Calle Alcalá", streetNo = "12", addressRemark = "2º B" })).GetProperty("addressId").GetInt32();
         var a = Assert.Single((await f.Get($"/api/domicilio/addresses?token={token}&email={email}")).EnumerateArray());
         Assert.Equal((id, "Retiro", "28009", "Calle Alcalá 12", "2º B", 3.00m), (a.GetProperty("addressId").GetInt32(), S(a, "zoneName"), S(a, "postCode"), S(a, "addressText"), S(a, "remark"), Dec(a, "deliveryFee")));
 
-        var p = await Ok("/api/domicilio/phone", new { token, email, phone = " 611170017 ", customerName = "Clara" });
+        var p = await f.Ok("/api/domicilio/phone", new { token, email, phone = " 611170017 ", customerName = "Clara" });
         Assert.Equal(("611170017", "Clara"), (S(p, "phone"), S(p, "customerName")));
         Assert.Equal("Clara", await f.Scalar($"SELECT CustomerName FROM dbo.DomicilioCustomer WHERE Email='{email}' AND Phone='611170017'"));
 
-        await Ok("/api/domicilio/addresses/delete", new { token, email, addressId = id });
+        await f.Ok("/api/domicilio/addresses/delete", new { token, email, addressId = id });
         Assert.Empty((await f.Get($"/api/domicilio/addresses?token={token}&email={email}")).EnumerateArray());
     }
 
@@ -150,19 +124,19 @@ public class DomicilioJobsTests(ServiceFixture f)
         const string ann = "ann17@example.com", ben = "ben17@example.com";
         string tAnn = await Login(ann), tBen = await Login(ben);
         // two new customers, neither with a phone yet, each keep their own address
-        var aAnn = (await Ok("/api/domicilio/addresses/save", new { token = tAnn, email = ann, zoneId = 1, addressText = "Calle Ann 1" })).GetProperty("addressId").GetInt32();
-        var aBen = (await Ok("/api/domicilio/addresses/save", new { token = tBen, email = ben, zoneId = 2, addressText = "Calle Ben 2" })).GetProperty("addressId").GetInt32();
+        var aAnn = (await f.Ok("/api/domicilio/addresses/save", new { token = tAnn, email = ann, zoneId = 1, addressText = "Calle Ann 1" })).GetProperty("addressId").GetInt32();
+        var aBen = (await f.Ok("/api/domicilio/addresses/save", new { token = tBen, email = ben, zoneId = 2, addressText = "Calle Ben 2" })).GetProperty("addressId").GetInt32();
         Assert.Equal(aAnn, Assert.Single((await f.Get($"/api/domicilio/addresses?token={tAnn}&email={ann}")).EnumerateArray()).GetProperty("addressId").GetInt32());
         Assert.Equal(aBen, Assert.Single((await f.Get($"/api/domicilio/addresses?token={tBen}&email={ben}")).EnumerateArray()).GetProperty("addressId").GetInt32());
 
-        await Refused("地址不存在。", "/api/domicilio/addresses/delete", new { token = tAnn, email = ann, addressId = aBen });
-        await Refused("地址不存在。", "/api/domicilio/addresses/delete", new { token = tAnn, email = ann, addressId = 999999 });
-        await Refused("请填写电话。", "/api/domicilio/phone", new { token = tAnn, email = ann, phone = " ", customerName = "Ann" });
-        await Refused(NoLogin, "/api/domicilio/addresses/save", new { token = tBen, email = ann, zoneId = 1, addressText = "Calle X 1" });
-        await Refused(NoLogin, "/api/domicilio/addresses/delete", new { token = "bad", email = ann, addressId = aAnn });
-        await Refused(NoLogin, "/api/domicilio/phone", new { token = "", email = ann, phone = "600000000", customerName = "Ann" });
-        await Refused(NoLogin, $"/api/domicilio/addresses?token=bad&email={ann}");
-        await Refused(NoLogin, $"/api/domicilio/orders?token={tBen}&email={ann}");
+        await f.Refused("地址不存在。", "/api/domicilio/addresses/delete", new { token = tAnn, email = ann, addressId = aBen });
+        await f.Refused("地址不存在。", "/api/domicilio/addresses/delete", new { token = tAnn, email = ann, addressId = 999999 });
+        await f.Refused("请填写电话。", "/api/domicilio/phone", new { token = tAnn, email = ann, phone = " ", customerName = "Ann" });
+        await f.Refused(NoLogin, "/api/domicilio/addresses/save", new { token = tBen, email = ann, zoneId = 1, addressText = "Calle X 1" });
+        await f.Refused(NoLogin, "/api/domicilio/addresses/delete", new { token = "bad", email = ann, addressId = aAnn });
+        await f.Refused(NoLogin, "/api/domicilio/phone", new { token = "", email = ann, phone = "600000000", customerName = "Ann" });
+        await ServiceFixture.Refused(NoLogin, await f.Http.GetAsync($"/api/domicilio/addresses?token=bad&email={ann}"));
+        await ServiceFixture.Refused(NoLogin, await f.Http.GetAsync($"/api/domicilio/orders?token={tBen}&email={ann}"));
     }
 
     [Fact]
@@ -170,7 +144,7 @@ public class DomicilioJobsTests(ServiceFixture f)
     {
         const string email = "pickup18@example.com";
         var token = await Login(email);
-        var o = await Ok(Submit, new { token, email, phone = "611180018", customerName = "Pablo", orderType = "pickup",
+        var o = await f.Ok(Submit, new { token, email, phone = "611180018", customerName = "Pablo", orderType = "pickup",
             items = new object[] { new { productId = 1, qty = 2 }, new { productId = 6, qty = 1, condimentText = "sin hielo" } } });
         Assert.Equal((11.80m, 0m, 20), (Dec(o, "grandTotal"), Dec(o, "deliveryFee"), o.GetProperty("waitMinutes").GetInt32()));
         string no = S(o, "domicilioOrderNo");
@@ -193,7 +167,7 @@ public class DomicilioJobsTests(ServiceFixture f)
         var s = Assert.Single((await f.Get($"/api/domicilio/orders?token={token}&email={email}")).EnumerateArray());
         Assert.Equal(($"S{salesId}", no, "pickup", "已完成"), (S(s, "orderId"), S(s, "domicilioOrderNo"), S(s, "orderType"), S(s, "status")));
         Assert.Equal(["Rollitos de primavera", "Coca-Cola"], (await f.Get($"/api/domicilio/orders/S{salesId}?token={token}&email={email}")).EnumerateArray().Select(l => S(l, "name")));
-        await Refused("订单不存在。", $"/api/domicilio/orders/H{holdId + 1000}?token={token}&email={email}");
+        await ServiceFixture.Refused("订单不存在。", await f.Http.GetAsync($"/api/domicilio/orders/H{holdId + 1000}?token={token}&email={email}"));
         await CloseOrders(email);
     }
 
@@ -204,7 +178,7 @@ public class DomicilioJobsTests(ServiceFixture f)
         var token = await Login(email);
         object Order(int addressId, params object[] items) => new { token, email, phone = "611180028", customerName = "Dora", orderType = "delivery",
             addressId, zoneId = 3, streetName = "Gran Vía", streetNo = "5", addressRemark = "Portal 2", items };
-        var first = await Ok(Submit, Order(0, new { productId = 9, qty = 1, isComboMain = true, comboLocalId = "m1" },
+        var first = await f.Ok(Submit, Order(0, new { productId = 9, qty = 1, isComboMain = true, comboLocalId = "m1" },
             new { productId = 5, qty = 1, comboParentLocalId = "m1", comboGroupName = "Plato principal", comboExtraPrice = 1.50 }));
         Assert.Equal((16.50m, 3.00m, 45), (Dec(first, "grandTotal"), Dec(first, "deliveryFee"), first.GetProperty("waitMinutes").GetInt32()));
         int hold = first.GetProperty("holdId").GetInt32();
@@ -214,7 +188,7 @@ public class DomicilioJobsTests(ServiceFixture f)
         Assert.Contains("ServiceRequest Domicilio - Envío: Dora  611180028", Log());
 
         var address = Assert.Single((await f.Get($"/api/domicilio/addresses?token={token}&email={email}")).EnumerateArray()).GetProperty("addressId").GetInt32();
-        var second = await Ok(Submit, Order(address, new { productId = 4, qty = 1 }));
+        var second = await f.Ok(Submit, Order(address, new { productId = 4, qty = 1 }));
         Assert.Equal(9.50m, Dec(second, "grandTotal"));
         Assert.Single((await f.Get($"/api/domicilio/addresses?token={token}&email={email}")).EnumerateArray());
         var n = int.Parse(S(first, "domicilioOrderNo")[9..]);
@@ -222,7 +196,7 @@ public class DomicilioJobsTests(ServiceFixture f)
 
         // a higher number already in the sales counts too
         await f.Scalar($"INSERT INTO dbo.SalesHeader(GrandTotal, SalesDateTime, DomicilioOrderNo) VALUES(0, GETDATE(), 'D{Today}{n + 5:0000}')");
-        Assert.Equal($"D{Today}{n + 6:0000}", S(await Ok(Submit, Order(address, new { productId = 7, qty = 1 })), "domicilioOrderNo"));
+        Assert.Equal($"D{Today}{n + 6:0000}", S(await f.Ok(Submit, Order(address, new { productId = 7, qty = 1 })), "domicilioOrderNo"));
         await CloseOrders(email);
     }
 
@@ -235,14 +209,14 @@ public class DomicilioJobsTests(ServiceFixture f)
             orderType = type, zoneId, addressText = "Calle Rita 1", items = Enumerable.Repeat(new { productId = 1, qty = 1 }, items) };
         var holds = await f.Scalar("SELECT COUNT(1) FROM dbo.HoldHeader");
 
-        await Refused("请填写电话。", Submit, Order(phone: " "));
-        await Refused("请填写姓名。", Submit, Order(name: ""));
-        await Refused("购物车为空。", Submit, Order(items: 0));
-        await Refused("请选择有效的配送邮编。", Submit, Order(type: "delivery", zoneId: 4));
-        await Refused(NoLogin, Submit, new { token = "bad", email, phone = "611180038", customerName = "Rita", orderType = "pickup", items = new[] { new { productId = 1, qty = 1 } } });
-        await WithConfig(c => c["domicilioOrderEnabled"] = false, async () =>
+        await f.Refused("请填写电话。", Submit, Order(phone: " "));
+        await f.Refused("请填写姓名。", Submit, Order(name: ""));
+        await f.Refused("购物车为空。", Submit, Order(items: 0));
+        await f.Refused("请选择有效的配送邮编。", Submit, Order(type: "delivery", zoneId: 4));
+        await f.Refused(NoLogin, Submit, new { token = "bad", email, phone = "611180038", customerName = "Rita", orderType = "pickup", items = new[] { new { productId = 1, qty = 1 } } });
+        await f.WithQrConfig(c => c["domicilioOrderEnabled"] = false, async () =>
         {
-            await Refused("当前暂不接受 Domicilio 订单。", Submit, Order());
+            await f.Refused("当前暂不接受 Domicilio 订单。", Submit, Order());
             var boot = await f.Get("/api/domicilio/bootstrap");
             Assert.Equal((false, "当前暂不接受 Domicilio 订单。"), (boot.GetProperty("enabled").GetBoolean(), S(boot, "reason")));
         });

@@ -13,33 +13,13 @@ public class QrJobsTests(ServiceFixture f)
 {
     private static string Token(int deskId) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(deskId.ToString())));
 
-    /// <summary>Sets QR settings for the body and puts the previous ones back afterwards.</summary>
-    private async Task WithConfig(Action<JsonObject> set, Func<Task> body)
+    /// <summary>Sets QR settings for the body, ordering open at any time, and puts the previous ones back afterwards.</summary>
+    private Task WithConfig(Action<JsonObject> set, Func<Task> body) => f.WithQrConfig(c =>
     {
-        var old = JsonNode.Parse(await f.Http.GetStringAsync("/api/qr/config"))!.AsObject();
-        var cfg = old.DeepClone().AsObject();
-        cfg["receiveTimeJson"] = "";
-        cfg["allowOrder"] = true;
-        set(cfg);
-        Assert.True((await f.Post("/api/qr/config", cfg)).IsSuccessStatusCode);
-        try { await body(); }
-        finally { await f.Post("/api/qr/config", old); }
-    }
-
-    private async Task<JsonElement> Ok(string path, object? body = null)
-    {
-        var res = await f.Post(path, body);
-        var text = await res.Content.ReadAsStringAsync();
-        Assert.True(res.IsSuccessStatusCode, $"{path}: {(int)res.StatusCode} {text}");
-        return JsonDocument.Parse(text).RootElement;
-    }
-
-    private async Task Refused(string message, string path, object? body = null)
-    {
-        var res = await f.Post(path, body);
-        Assert.Equal(HttpStatusCode.BadRequest, res.StatusCode);
-        Assert.Equal(message, await res.Content.ReadAsStringAsync());
-    }
+        c["receiveTimeJson"] = "";
+        c["allowOrder"] = true;
+        set(c);
+    }, body);
 
     /// <summary>The POS closes the desk's bill (setup straight on the database).</summary>
     private async Task CloseDesk(int deskId)
@@ -50,7 +30,7 @@ public class QrJobsTests(ServiceFixture f)
 
     private async Task<int> OpenDesk(int deskId)
     {
-        await Ok("/api/qr/open-table", new { deskId, password = "" });
+        await f.Ok("/api/qr/open-table", new { deskId, password = "" });
         return (await f.Get($"/api/qr/table-status?deskId={deskId}")).GetProperty("holdId").GetInt32();
     }
 
@@ -95,9 +75,9 @@ public class QrJobsTests(ServiceFixture f)
         static byte[] Qr(string url) { using var d = new QRCodeGenerator().CreateQrCode(url, QRCodeGenerator.ECCLevel.Q); return new PngByteQRCode(d).GetGraphic(10); }
         await WithConfig(c => c["cloudUrl"] = "", async () =>
         {
-            await Refused("请先填写二维码访问地址。", "/api/qr/desks/generate");
+            await f.Refused("请先填写二维码访问地址。", "/api/qr/desks/generate");
 
-            var list = await Ok("/api/qr/desks/generate?baseUrl=" + Uri.EscapeDataString("https://qr.example.com/QRmenu/"));
+            var list = await f.Ok("/api/qr/desks/generate?baseUrl=" + Uri.EscapeDataString("https://qr.example.com/QRmenu/"));
             var desks = list.EnumerateArray().ToDictionary(d => d.GetProperty("deskId").GetInt32(), d => d.GetProperty("qrUrl").GetString()!);
             Assert.Equal([-1, -2], list.EnumerateArray().Take(2).Select(d => d.GetProperty("deskId").GetInt32()));
             Assert.Equal("https://qr.example.com/QRmenu/index.html?mode=self", desks[-1]);
@@ -107,7 +87,7 @@ public class QrJobsTests(ServiceFixture f)
             Assert.Equal("https://qr.example.com", (await f.Get("/api/qr/config")).GetProperty("cloudUrl").GetString());
             Assert.Equal(desks[6], (await f.Get("/api/qr/desks")).EnumerateArray().Single(d => d.GetProperty("deskId").GetInt32() == 6).GetProperty("qrUrl").GetString());
             // Without a base URL the saved one is used.
-            Assert.Equal(desks[4], (await Ok("/api/qr/desks/generate")).EnumerateArray().Single(d => d.GetProperty("deskId").GetInt32() == 4).GetProperty("qrUrl").GetString());
+            Assert.Equal(desks[4], (await f.Ok("/api/qr/desks/generate")).EnumerateArray().Single(d => d.GetProperty("deskId").GetInt32() == 4).GetProperty("qrUrl").GetString());
 
             foreach (var id in new[] { 4, 6, -1, -2 })
             {
@@ -147,8 +127,8 @@ public class QrJobsTests(ServiceFixture f)
                 Assert.Equal(message, await res.Content.ReadAsStringAsync());
             }
 
-            await Refused("开台密码错误。", "/api/qr/open-table", new { deskId = 6, password = "1111" });
-            var opened = (await Ok("/api/qr/open-table", new { deskId = 6, password = "7391" })).GetProperty("desk");
+            await f.Refused("开台密码错误。", "/api/qr/open-table", new { deskId = 6, password = "1111" });
+            var opened = (await f.Ok("/api/qr/open-table", new { deskId = 6, password = "7391" })).GetProperty("desk");
             Assert.Equal(1, opened.GetProperty("status").GetInt32());
             var holdId = opened.GetProperty("currentHoldId").GetInt32();
 
@@ -174,7 +154,7 @@ public class QrJobsTests(ServiceFixture f)
             await f.Scalar("UPDATE dbo.Articulo SET Image=CAST('PNG' AS varbinary(max)) WHERE ProductID=7");
             try
             {
-                var sum = await Ok("/api/qr/cart/add", new
+                var sum = await f.Ok("/api/qr/cart/add", new
                 {
                     deskId = 4, holdId, clientKey = "k4", items = new object[]
                     {
@@ -202,17 +182,17 @@ public class QrJobsTests(ServiceFixture f)
                 Assert.Equal([6.20m, 1.30m, 7.5m], new[] { Dec(l[3], "lineSubtotal"), Dec(l[3], "lineTax"), Dec(l[3], "lineTotal") });
                 Assert.Equal("UE5H", l[3].GetProperty("imageBase64").GetString());
 
-                Assert.Equal(47.5m, Dec(await Ok("/api/qr/cart/qty", new { deskId = 4, holdId, cartId = l[0].GetProperty("cartId").GetInt32(), qty = 2 }), "totalAmount"));
-                await Ok("/api/qr/cart/remark", new { deskId = 4, holdId, cartId = l[2].GetProperty("cartId").GetInt32(), itemRemark = "  sin sal " });
+                Assert.Equal(47.5m, Dec(await f.Ok("/api/qr/cart/qty", new { deskId = 4, holdId, cartId = l[0].GetProperty("cartId").GetInt32(), qty = 2 }), "totalAmount"));
+                await f.Ok("/api/qr/cart/remark", new { deskId = 4, holdId, cartId = l[2].GetProperty("cartId").GetInt32(), itemRemark = "  sin sal " });
                 l = (await f.Get($"/api/qr/cart?deskId=4&holdId={holdId}")).EnumerateArray().ToList();
                 Assert.Equal([2m, 2.73m, 0.27m, 3m], new[] { Dec(l[1], "qty"), Dec(l[1], "lineSubtotal"), Dec(l[1], "lineTax"), Dec(l[1], "lineTotal") });
                 Assert.Equal("sin sal", l[2].GetProperty("itemRemark").GetString());
 
-                var left = await Ok("/api/qr/cart/delete", new { deskId = 4, holdId, cartId = l[0].GetProperty("cartId").GetInt32() });
+                var left = await f.Ok("/api/qr/cart/delete", new { deskId = 4, holdId, cartId = l[0].GetProperty("cartId").GetInt32() });
                 Assert.Equal(2, left.GetProperty("itemCount").GetInt32());
                 Assert.Equal(20.5m, Dec(left, "totalAmount"));
 
-                await Ok("/api/qr/cart/clear?deskId=4");
+                await f.Ok("/api/qr/cart/clear?deskId=4");
                 var cleared = await f.Get($"/api/qr/cart/version?deskId=4&holdId={holdId}");
                 Assert.Equal(0, cleared.GetProperty("itemCount").GetInt32());
                 Assert.True(cleared.GetProperty("version").GetInt32() > left.GetProperty("version").GetInt32());
@@ -227,17 +207,17 @@ public class QrJobsTests(ServiceFixture f)
         await WithConfig(c => { c["allowSelfOpenTable"] = true; c["showZeroPrice"] = false; }, async () =>
         {
             var holdId = await OpenDesk(4);
-            await Refused("单个菜品数量不能超过99。", "/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 6, qty = 1 }, new { productId = 6, qty = 100 } } });
-            await Refused("当前配置不允许提交0价菜品。", "/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 3, qty = 1 } } });
-            await Refused("购物车明细不存在。", "/api/qr/cart/qty", new { deskId = 4, holdId, cartId = 999999, qty = 1 });
-            await Refused("购物车明细不存在。", "/api/qr/cart/remark", new { deskId = 4, holdId, cartId = 999999, itemRemark = "x" });
+            await f.Refused("单个菜品数量不能超过99。", "/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 6, qty = 1 }, new { productId = 6, qty = 100 } } });
+            await f.Refused("当前配置不允许提交0价菜品。", "/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 3, qty = 1 } } });
+            await f.Refused("购物车明细不存在。", "/api/qr/cart/qty", new { deskId = 4, holdId, cartId = 999999, qty = 1 });
+            await f.Refused("购物车明细不存在。", "/api/qr/cart/remark", new { deskId = 4, holdId, cartId = 999999, itemRemark = "x" });
             Assert.Equal(0, await CartCount(4, holdId));
         });
         await WithConfig(c => c["showZeroPrice"] = true, async () =>
         {
             var holdId = (await f.Get("/api/qr/table-status?deskId=4")).GetProperty("holdId").GetInt32();
-            Assert.Equal(1, (await Ok("/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 3, qty = 1 } } })).GetProperty("itemCount").GetInt32());
-            await Ok("/api/qr/cart/clear?deskId=4");
+            Assert.Equal(1, (await f.Ok("/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 3, qty = 1 } } })).GetProperty("itemCount").GetInt32());
+            await f.Ok("/api/qr/cart/clear?deskId=4");
         });
     }
 
@@ -247,10 +227,10 @@ public class QrJobsTests(ServiceFixture f)
         await CloseDesk(6);
         await WithConfig(c => { c["allowSelfOpenTable"] = true; c["openTablePassword"] = "7391"; }, async () =>
         {
-            var holdId = (await Ok("/api/qr/open-table", new { deskId = 6 })).GetProperty("desk").GetProperty("currentHoldId").GetInt32();
-            await Ok("/api/qr/cart/add", new { deskId = 6, holdId, items = new[] { new { productId = 6, qty = 1 } } });
+            var holdId = (await f.Ok("/api/qr/open-table", new { deskId = 6 })).GetProperty("desk").GetProperty("currentHoldId").GetInt32();
+            await f.Ok("/api/qr/cart/add", new { deskId = 6, holdId, items = new[] { new { productId = 6, qty = 1 } } });
             // Opening an open table keeps its hold and empties its cart.
-            Assert.Equal(holdId, (await Ok("/api/qr/open-table", new { deskId = 6 })).GetProperty("desk").GetProperty("currentHoldId").GetInt32());
+            Assert.Equal(holdId, (await f.Ok("/api/qr/open-table", new { deskId = 6 })).GetProperty("desk").GetProperty("currentHoldId").GetInt32());
             Assert.Equal(0, await CartCount(6, holdId));
         });
         await WithConfig(c => c["allowOrder"] = false, async () =>
@@ -259,9 +239,9 @@ public class QrJobsTests(ServiceFixture f)
             Assert.False(boot.GetProperty("canAddToCart").GetBoolean());
             Assert.False(boot.GetProperty("canSubmit").GetBoolean());
             Assert.Equal("当前未开放二维码下单。", boot.GetProperty("orderTip").GetString());
-            await Refused("当前未开放二维码下单。", "/api/qr/open-table", new { deskId = 6 });
-            await Refused("当前未开放二维码下单。", "/api/qr/cart/add", new { deskId = 6, holdId = 1, items = new[] { new { productId = 6, qty = 1 } } });
-            await Refused("当前未开放二维码下单。", "/api/qr/submit", new { deskId = 6, holdId = 1 });
+            await f.Refused("当前未开放二维码下单。", "/api/qr/open-table", new { deskId = 6 });
+            await f.Refused("当前未开放二维码下单。", "/api/qr/cart/add", new { deskId = 6, holdId = 1, items = new[] { new { productId = 6, qty = 1 } } });
+            await f.Refused("当前未开放二维码下单。", "/api/qr/submit", new { deskId = 6, holdId = 1 });
         });
     }
 
@@ -282,7 +262,7 @@ public class QrJobsTests(ServiceFixture f)
                 Assert.True(boot.GetProperty("canAddToCart").GetBoolean());
                 Assert.Equal(ok, boot.GetProperty("receiveTimeOk").GetBoolean());
                 Assert.Equal(ok, boot.GetProperty("canSubmit").GetBoolean());
-                if (!ok) await Refused("当前不在接单时间内，暂时不能发送订单。", "/api/qr/submit", new { deskId = 6, holdId = 1 });
+                if (!ok) await f.Refused("当前不在接单时间内，暂时不能发送订单。", "/api/qr/submit", new { deskId = 6, holdId = 1 });
             });
     }
 
@@ -294,7 +274,7 @@ public class QrJobsTests(ServiceFixture f)
         {
             var holdId = await OpenDesk(6);
             var tasks = Convert.ToInt64(await f.Scalar("SELECT COUNT(1) FROM dbo.Printtask"));
-            await Ok("/api/qr/cart/add", new
+            await f.Ok("/api/qr/cart/add", new
             {
                 deskId = 6, holdId, items = new object[]
                 {
@@ -305,7 +285,7 @@ public class QrJobsTests(ServiceFixture f)
                 }
             });
 
-            Assert.Equal(holdId, (await Ok("/api/qr/submit", new { deskId = 6, holdId })).GetInt32());
+            Assert.Equal(holdId, (await f.Ok("/api/qr/submit", new { deskId = 6, holdId })).GetInt32());
 
             // Terraza is price level 2: 13.50 + 1.50 + 2 x 3.00 + 1.80.
             Assert.Equal(22.8m, Convert.ToDecimal(await f.Scalar($"SELECT GrandTotal FROM dbo.HoldHeader WHERE HoldID={holdId}")));
@@ -326,15 +306,15 @@ public class QrJobsTests(ServiceFixture f)
         await WithConfig(c => { c["allowSelfOpenTable"] = true; c["autoSendKitchen"] = false; }, async () =>
         {
             var holdId = await OpenDesk(4);
-            await Refused("购物车为空。", "/api/qr/submit", new { deskId = 4, holdId });
-            await Ok("/api/qr/cart/add", new { deskId = 4, holdId = holdId + 1000, items = new[] { new { productId = 6, qty = 1 } } });
-            await Refused("TABLE_CHANGED", "/api/qr/submit", new { deskId = 4, holdId = holdId + 1000 });
+            await f.Refused("购物车为空。", "/api/qr/submit", new { deskId = 4, holdId });
+            await f.Ok("/api/qr/cart/add", new { deskId = 4, holdId = holdId + 1000, items = new[] { new { productId = 6, qty = 1 } } });
+            await f.Refused("TABLE_CHANGED", "/api/qr/submit", new { deskId = 4, holdId = holdId + 1000 });
             Assert.Equal(0, await CartCount(4, holdId + 1000));
-            await Refused("TABLE_CHANGED", "/api/qr/submit", new { deskId = 4, holdId = 0 });
+            await f.Refused("TABLE_CHANGED", "/api/qr/submit", new { deskId = 4, holdId = 0 });
 
             var tasks = Convert.ToInt64(await f.Scalar("SELECT COUNT(1) FROM dbo.Printtask"));
-            await Ok("/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 6, qty = 2 } } });
-            Assert.Equal(holdId, (await Ok("/api/qr/submit", new { deskId = 4, holdId })).GetInt32());
+            await f.Ok("/api/qr/cart/add", new { deskId = 4, holdId, items = new[] { new { productId = 6, qty = 2 } } });
+            Assert.Equal(holdId, (await f.Ok("/api/qr/submit", new { deskId = 4, holdId })).GetInt32());
             Assert.Equal(4.4m, Convert.ToDecimal(await f.Scalar($"SELECT GrandTotal FROM dbo.HoldHeader WHERE HoldID={holdId}")));
             Assert.Equal(1L, Convert.ToInt64(await f.Scalar($"SELECT COUNT(1) FROM dbo.HoldDetail WHERE HoldID={holdId} AND ISNULL(isprint,0)=0")));
             Assert.Equal(tasks, Convert.ToInt64(await f.Scalar("SELECT COUNT(1) FROM dbo.Printtask")));

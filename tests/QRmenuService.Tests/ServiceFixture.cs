@@ -1,5 +1,7 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.SqlClient;
 using SqlServerStandIn;
@@ -48,6 +50,35 @@ public sealed class ServiceFixture : IAsyncLifetime
 
     public async Task<HttpResponseMessage> Post(string path, object? body = null)
         => await Http.PostAsJsonAsync(path, body ?? new { });
+
+    /// <summary>POSTs and asserts success; the JSON answer, if any.</summary>
+    public async Task<JsonElement> Ok(string path, object? body = null)
+    {
+        var res = await Post(path, body);
+        var text = await res.Content.ReadAsStringAsync();
+        Assert.True(res.IsSuccessStatusCode, $"{path}: {(int)res.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
+    }
+
+    /// <summary>Asserts that a call (a POST by default) is refused with the message.</summary>
+    public async Task Refused(string message, string path, object? body = null) => await Refused(message, await Post(path, body));
+
+    public static async Task Refused(string message, HttpResponseMessage res)
+    {
+        Assert.Equal(HttpStatusCode.BadRequest, res.StatusCode);
+        Assert.Equal(message, await res.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>Sets QR settings for the body and puts the previous ones back afterwards (the settings are shared by all tests).</summary>
+    public async Task WithQrConfig(Action<JsonObject> set, Func<Task> body)
+    {
+        var old = JsonNode.Parse(await Http.GetStringAsync("/api/qr/config"))!.AsObject();
+        var cfg = old.DeepClone().AsObject();
+        set(cfg);
+        Assert.True((await Post("/api/qr/config", cfg)).IsSuccessStatusCode);
+        try { await body(); }
+        finally { await Post("/api/qr/config", old); }
+    }
 
     /// <summary>Runs a query straight on the database, for checks and setup that the API does not show.</summary>
     public async Task<object?> Scalar(string sql)

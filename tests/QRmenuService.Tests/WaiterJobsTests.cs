@@ -27,14 +27,9 @@ public class WaiterJobsTests(ServiceFixture f)
         return int.Parse(await res.Content.ReadAsStringAsync());
     }
 
-    async Task Ok(string path, object? body = null) => Assert.Equal(HttpStatusCode.OK, (await f.Post(path, body)).StatusCode);
+    Task Ok(string path, object? body = null) => f.Ok(path, body);
 
-    async Task Refused(string path, string message, object? body = null)
-    {
-        var res = await f.Post(path, body);
-        Assert.Equal(HttpStatusCode.BadRequest, res.StatusCode);
-        Assert.Equal(message, await res.Content.ReadAsStringAsync());
-    }
+    Task Refused(string path, string message, object? body = null) => f.Refused(message, path, body);
 
     async Task<JsonElement> Desk(int id) => (await f.Get("/api/desks")).EnumerateArray().Single(d => d.GetProperty("deskId").GetInt32() == id);
 
@@ -73,7 +68,7 @@ public class WaiterJobsTests(ServiceFixture f)
     {
         await Reset(2);
         Assert.Equal("Salon/1 Terraza/2", string.Join(" ", (await f.Get("/api/zones")).EnumerateArray().Select(z => P(z, "zonaName", "priceLevel"))));
-        Assert.Subset(new HashSet<int> { 1, 2, 3, 4, 5, 6 }, Ids(await f.Get("/api/desks"), "deskId").ToHashSet());
+        Assert.Superset(new HashSet<int> { 1, 2, 3, 4, 5, 6 }, Ids(await f.Get("/api/desks"), "deskId").ToHashSet());
         var terraza = await f.Get("/api/desks?zonaId=2");
         Assert.All(terraza.EnumerateArray(), d => Assert.Equal("Terraza", d.GetProperty("zonaName").GetString()));
         Assert.Equal(new[] { "T1", "T2" }, terraza.EnumerateArray().Select(d => d.GetProperty("deskNo").GetString()!).ToArray());
