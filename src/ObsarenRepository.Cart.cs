@@ -117,6 +117,8 @@ ORDER BY ISNULL(C.DisplayOrder,0), C.CartID", p =>
                 if (product == null) continue;
                 if (!cfg.ShowZeroPrice && product.Price <= 0) throw new InvalidOperationException("当前配置不允许提交0价菜品。");
                 bool isChild = !string.IsNullOrWhiteSpace(it.ComboParentLocalId);
+                if (isChild) it.ComboExtraPrice = await ComboExtraPriceTx(conn, tx, req.Items, it);
+                it.CondimentAmount = await CondimentAmountTx(conn, tx, it.CondimentText);
                 decimal unit = isChild ? it.ComboExtraPrice : product.Price;
                 unit = R2(unit + it.CondimentAmount);
                 decimal gross = R2(unit * it.Qty);

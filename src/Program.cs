@@ -51,7 +51,7 @@ public class Program
 
         var api = app.MapGroup("/api");
         api.MapGet("/settings", (DbSettingsStore s) => s.Get());
-        api.MapPost("/settings", (DbSettingsStore s, ObsarenSettings settings) => s.Save(settings));
+        api.MapPost("/settings", (DbSettingsStore s, ObsarenSettings settings) => s.Save(settings)).AddEndpointFilter(LocalOnly);
         api.MapGet("/db/test", (ObsarenRepository r) => r.TestConnectionAsync());
         api.MapGet("/db/store-name", (ObsarenRepository r) => r.GetStoreNameAsync());
         api.MapGet("/users", (ObsarenRepository r) => r.ActiveUsersAsync());
@@ -81,9 +81,9 @@ public class Program
         api.MapPost("/budget/status", (ObsarenRepository r, int deskId) => r.UpdateBudgetStatusAfterPrintAsync(deskId));
 
         api.MapGet("/qr/config", (ObsarenRepository r) => r.GetQrConfigAsync());
-        api.MapPost("/qr/config", (ObsarenRepository r, QrConfigDto cfg) => r.SaveQrConfigAsync(cfg));
+        api.MapPost("/qr/config", (ObsarenRepository r, QrConfigDto cfg) => r.SaveQrConfigAsync(cfg)).AddEndpointFilter(LocalOnly);
         api.MapGet("/qr/desks", (ObsarenRepository r) => r.QrDesksAsync());
-        api.MapPost("/qr/desks/generate", (ObsarenRepository r, string? baseUrl) => r.GenerateDeskQrUrlsAsync(baseUrl ?? ""));
+        api.MapPost("/qr/desks/generate", (ObsarenRepository r, string? baseUrl) => r.GenerateDeskQrUrlsAsync(baseUrl ?? "")).AddEndpointFilter(LocalOnly);
         api.MapGet("/qr/desks/{deskId}/poster", async (ObsarenRepository r, int deskId) =>
         {
             var desk = await r.GetQrDeskForPosterAsync(deskId);
@@ -118,6 +118,10 @@ public class Program
         api.MapGet("/domicilio/orders/{orderId}", (ObsarenRepository r, string orderId, string token, string email) => r.DomicilioOrderDetailAsync(token, email, orderId));
         return app;
     }
+
+    /// <summary>后台设置只接受本机的请求（店里的收银电脑）。</summary>
+    private static async ValueTask<object?> LocalOnly(EndpointFilterInvocationContext ctx, EndpointFilterDelegate next)
+        => ctx.HttpContext.Connection.RemoteIpAddress is { } ip && System.Net.IPAddress.IsLoopback(ip) ? await next(ctx) : Results.StatusCode(StatusCodes.Status403Forbidden);
 
     /// <summary>服务没有窗口：把服务请求提示写入日志和控制台。</summary>
     public static void ShowServiceRequestPopup(string title, string subtitle, string text)

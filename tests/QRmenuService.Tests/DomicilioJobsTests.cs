@@ -95,6 +95,13 @@ public class DomicilioJobsTests(ServiceFixture f)
             await f.Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email, code = code == "000000" ? "000001" : "000000" });
             await f.Ok("/api/domicilio/verify-code", new { email, code });
             await f.Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email, code });
+
+            // five wrong codes use the code up
+            await f.Ok("/api/domicilio/send-code", new { email = "guess16@example.com" });
+            var right = Regex.Match(await Mail("guess16@example.com"), @"\d{6}").Value;
+            for (var i = 0; i < 5; i++)
+                await f.Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email = "guess16@example.com", code = right == "000000" ? "000001" : "000000" });
+            await f.Refused("验证码错误或已过期。", "/api/domicilio/verify-code", new { email = "guess16@example.com", code = right });
         });
     }
 
@@ -179,7 +186,7 @@ public class DomicilioJobsTests(ServiceFixture f)
         object Order(int addressId, params object[] items) => new { token, email, phone = "611180028", customerName = "Dora", orderType = "delivery",
             addressId, zoneId = 3, streetName = "Gran Vía", streetNo = "5", addressRemark = "Portal 2", items };
         var first = await f.Ok(Submit, Order(0, new { productId = 9, qty = 1, isComboMain = true, comboLocalId = "m1" },
-            new { productId = 5, qty = 1, comboParentLocalId = "m1", comboGroupName = "Plato principal", comboExtraPrice = 1.50 }));
+            new { productId = 5, qty = 1, comboParentLocalId = "m1", comboGroupName = "Plato principal", comboExtraPrice = 1.00 }));
         Assert.Equal((16.50m, 3.00m, 45), (Dec(first, "grandTotal"), Dec(first, "deliveryFee"), first.GetProperty("waitMinutes").GetInt32()));
         int hold = first.GetProperty("holdId").GetInt32();
         Assert.Equal("Gran Vía 5 / 28009 / Retiro / Portal 2 / Pedido mínimo 20 €", await f.Scalar($"SELECT DomicilioAddress FROM dbo.HoldHeader WHERE HoldID={hold}"));
@@ -188,8 +195,8 @@ public class DomicilioJobsTests(ServiceFixture f)
         Assert.Contains("ServiceRequest Domicilio - Envío: Dora  611180028", Log());
 
         var address = Assert.Single((await f.Get($"/api/domicilio/addresses?token={token}&email={email}")).EnumerateArray()).GetProperty("addressId").GetInt32();
-        var second = await f.Ok(Submit, Order(address, new { productId = 4, qty = 1 }));
-        Assert.Equal(9.50m, Dec(second, "grandTotal"));
+        var second = await f.Ok(Submit, Order(address, new { productId = 4, qty = 1, condimentText = "Extra de salsa" }));
+        Assert.Equal(10.00m, Dec(second, "grandTotal"));
         Assert.Single((await f.Get($"/api/domicilio/addresses?token={token}&email={email}")).EnumerateArray());
         var n = int.Parse(S(first, "domicilioOrderNo")[9..]);
         Assert.Equal($"D{Today}{n + 1:0000}", S(second, "domicilioOrderNo"));

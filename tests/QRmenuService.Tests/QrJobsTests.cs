@@ -159,12 +159,14 @@ public class QrJobsTests(ServiceFixture f)
                     deskId = 4, holdId, clientKey = "k4", items = new object[]
                     {
                         new { productId = 9, qty = 1, isComboMain = true, comboLocalId = "m" },
-                        new { productId = 5, qty = 1, comboParentLocalId = "m", comboGroupName = "Plato principal", comboExtraPrice = 1.5 },
-                        new { productId = 4, qty = 2, condimentText = "Extra de salsa", condimentAmount = 0.5 },
+                        // the page's own prices are stale: the catalogue's extra price and condiment amount count
+                        new { productId = 5, qty = 1, comboParentLocalId = "m", comboGroupName = "Plato principal", comboExtraPrice = 1.0 },
+                        new { productId = 4, qty = 2, condimentText = "Extra de salsa", condimentAmount = 0 },
                         new { productId = 7, qty = 3 },
                     }
                 });
                 Assert.Equal(4, sum.GetProperty("itemCount").GetInt32());
+                await f.Refused("菜品已下架或不存在。", "/api/qr/cart/add", new { deskId = 4, holdId, items = new object[] { new { productId = 7, qty = 1, comboParentLocalId = "m" } } });
                 Assert.Equal(34m, Dec(sum, "totalAmount"));
                 var version = await f.Get($"/api/qr/cart/version?deskId=4&holdId={holdId}");
                 Assert.Equal(sum.GetProperty("version").GetInt32(), version.GetProperty("version").GetInt32());

@@ -18,6 +18,7 @@ public sealed class ServiceFixture : IAsyncLifetime
     private TdsServer? _sql;
     private WebApplication? _app;
     public HttpClient Http { get; private set; } = null!;
+    public int Port { get; private set; }
     public string ConnectionString { get; private set; } = "";
 
     public async ValueTask InitializeAsync()
@@ -29,9 +30,10 @@ public sealed class ServiceFixture : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(ExeDir, "Data"));
         foreach (var f in new[] { "obsaren-settings.json", "qr_cart_cleanup.date" })
             File.Delete(Path.Combine(ExeDir, "Data", f));
-        _app = Program.BuildWebApp(["--urls", "http://127.0.0.1:0"]);
+        _app = Program.BuildWebApp(["--urls", "http://0.0.0.0:0"]);
         await _app.StartAsync();
-        Http = new HttpClient { BaseAddress = new Uri(_app.Urls.First()) };
+        Port = new Uri(_app.Urls.First()).Port;
+        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}") };
     }
 
     public async ValueTask DisposeAsync()

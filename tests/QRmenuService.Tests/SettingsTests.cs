@@ -1,4 +1,7 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Microsoft.Data.SqlClient;
 
 namespace QRmenuService.Tests;
@@ -12,10 +15,11 @@ public class SettingsTests(ServiceFixture f)
         var server = new SqlConnectionStringBuilder(f.ConnectionString).DataSource;
         try
         {
-            foreach (var text in new[]
+            foreach (var (text, password) in new[]
             {
-                $"Data Source={server};Initial Catalog=Obsaren;User ID=sa;Password=standin;",
-                $"# Obsaren\nServer={server}\nDatabase=Obsaren\nUid=sa\nPwd={Convert.ToBase64String("standin"u8.ToArray())}\n",
+                ($"Data Source={server};Initial Catalog=Obsaren;User ID=sa;Password=standin;", "standin"),
+                ($"# Obsaren\nServer={server}\nDatabase=Obsaren\nUid=sa\nPwd={Convert.ToBase64String("standin"u8.ToArray())}\n", "standin"),
+                ($"Server={server}\nDatabase=Obsaren\nUid=sa\nPwd=sa123456\n", "sa123456"),
             })
             {
                 File.WriteAllText(path, text);
@@ -23,11 +27,23 @@ public class SettingsTests(ServiceFixture f)
                 Assert.Equal(server, s.GetProperty("sqlServer").GetString());
                 Assert.Equal("Obsaren", s.GetProperty("database").GetString());
                 Assert.Equal("sa", s.GetProperty("user").GetString());
-                Assert.Equal("standin", s.GetProperty("password").GetString());
+                Assert.Equal(password, s.GetProperty("password").GetString());
                 Assert.Equal("连接成功：Obsaren", await f.Http.GetStringAsync("/api/db/test", TestContext.Current.CancellationToken));
             }
         }
         finally { File.WriteAllText(path, f.ConnectionString); }
+    }
+
+    [Fact]
+    public async Task SettingsWrites_AreRefusedFromOtherMachines()
+    {
+        var lan = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        using var http = new HttpClient { BaseAddress = new Uri($"http://{lan}:{f.Port}") };
+        foreach (var path in new[] { "/api/settings", "/api/qr/config", "/api/qr/desks/generate?baseUrl=http://menu.example.com" })
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.PostAsJsonAsync(path, new { }, TestContext.Current.CancellationToken)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/settings", TestContext.Current.CancellationToken)).StatusCode);
     }
 
     [Fact]

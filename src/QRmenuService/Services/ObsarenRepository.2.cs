@@ -209,7 +209,7 @@ IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name='IX_DomicilioCustomer_Email' 
 IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name='UX_DomicilioAddressZone_PostCode_Active' AND object_id=OBJECT_ID('dbo.DomicilioAddressZone'))
 BEGIN
     IF NOT EXISTS(SELECT PostCode FROM dbo.DomicilioAddressZone WHERE IsActive=1 AND ISNULL(PostCode,'')<>'' GROUP BY PostCode HAVING COUNT(1)>1)
-        CREATE UNIQUE INDEX UX_DomicilioAddressZone_PostCode_Active ON dbo.DomicilioAddressZone(PostCode) WHERE IsActive=1;
+        CREATE UNIQUE INDEX UX_DomicilioAddressZone_PostCode_Active ON dbo.DomicilioAddressZone(PostCode) WHERE IsActive=1 AND PostCode IS NOT NULL AND PostCode<>'';
 END", null);
 
         try

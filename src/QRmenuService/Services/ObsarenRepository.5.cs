@@ -184,7 +184,7 @@ VALUES(@h,@no,@pid,@pn,@pn2,@split,@qty,@up,@dr,@taxrate,@sub,@ltax,@total,0,0,@
     private static string NewDomicilioToken(string? email)
     {
         email = NormalizeEmail(email);
-        using var sha = System.Security.Cryptography.SHA256.Create();
+        using var sha = new System.Security.Cryptography.HMACSHA256(_domicilioTokenKey);
         var bytes = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("OBSAREN_QRMENU_DOMICILIO_LOGIN_V1|" + email));
         return Convert.ToHexString(bytes).ToLowerInvariant();
     }
@@ -302,7 +302,7 @@ ORDER BY ISNULL(SortNo,0), PostCode, ZoneID");
         await EnsureQrSchemaAsync();
         var email = NormalizeEmail(req.Email);
         var code = (req.Code ?? "").Trim();
-        if (!_domicilioCodes.TryGetValue(email, out var state) || state.ExpiresAt < DateTime.Now || state.Code != code)
+        if (!_domicilioCodes.TryGetValue(email, out var state) || state.ExpiresAt < DateTime.Now || Interlocked.Increment(ref state.Attempts) > 5 || state.Code != code)
             throw new InvalidOperationException("验证码错误或已过期。");
 
         _domicilioCodes.TryRemove(email, out _);

@@ -11,7 +11,8 @@ public partial class ObsarenRepository
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> _qrSubmitLocks = new();
     private static readonly ConcurrentDictionary<string, DomicilioCodeState> _domicilioCodes = new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConcurrentDictionary<string, DomicilioLoginState> _domicilioLogins = new();
-    private sealed record DomicilioCodeState(string Code, DateTime ExpiresAt, DateTime LastSentAt);
+    private sealed record DomicilioCodeState(string Code, DateTime ExpiresAt, DateTime LastSentAt) { public int Attempts; }
+    private static readonly byte[] _domicilioTokenKey = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
     private sealed record DomicilioLoginState(string Email, int CustomerId, DateTime CreateTime);
     public async Task<object> DomicilioOrdersAsync(string token, string email)
     {
@@ -158,6 +159,24 @@ WHERE ProductID=@id AND ISNULL(ShowInWebShop,0)=1
         if (r == null) return null;
         var price = domicilio ? PickDomicilioPrice(r) : PickPrice(r, priceLevel);
         return new ProductDto(I(r["ProductID"]), S(r["UserCode"]), S(r["ProductName"]), S(r["Name2"]), price, D(r["Tax"]), I(r["CategoryID"]), S(r["PrintGroupID"]), I(r["RequireRemark"])==1, I(r["IsCombo"])==1, IMG(r["Image"]), 0m, S(r["CondimentCategory"]), S(r["AllergenCodes"]), S(r["Remark"]));
+    }
+
+    // 套餐子菜加价和配料加价按后台资料计算，不采用客户端传来的金额。
+    private async Task<decimal> ComboExtraPriceTx(SqlConnection conn, SqlTransaction tx, List<PendingItemDto> items, PendingItemDto child)
+    {
+        var parent = items.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.ComboLocalId) && x.ComboLocalId == child.ComboParentLocalId);
+        var v = parent == null ? null : await ScalarTx(conn, tx, @"SELECT TOP 1 ISNULL(CI.ExtraPrice,0) FROM ComboItem CI INNER JOIN ComboGroup CG ON CG.ID=CI.ComboGroupID
+WHERE CG.ComboProductID=@c AND CI.ProductID=@p AND ISNULL(CG.Enabled,1)=1 AND ISNULL(CI.Enabled,1)=1
+ORDER BY CASE WHEN CG.GroupName=@g THEN 0 ELSE 1 END, CI.ID", p => { p.AddWithValue("@c", parent.ProductId); p.AddWithValue("@p", child.ProductId); p.AddWithValue("@g", child.ComboGroupName ?? ""); });
+        return v == null ? throw new InvalidOperationException("菜品已下架或不存在。") : D(v);
+    }
+
+    private async Task<decimal> CondimentAmountTx(SqlConnection conn, SqlTransaction tx, string? text)
+    {
+        var names = (text ?? "").Split(new[] { ',', ';', '，', '；', '、', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (names.Length == 0) return 0m;
+        var rows = await QueryTx(conn, tx, "SELECT ISNULL(Name,'') AS Name, ISNULL(Amount,0) AS Amount FROM CondimentItem");
+        return names.Sum(n => rows.Where(r => string.Equals(S(r["Name"]).Trim(), n, StringComparison.OrdinalIgnoreCase)).Select(r => D(r["Amount"])).FirstOrDefault());
     }
 
     private async Task<bool> TableExistsTx(SqlConnection c, SqlTransaction t, string table)

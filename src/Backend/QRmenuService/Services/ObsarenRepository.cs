@@ -242,6 +242,8 @@ WHERE a.AddressID=@a",
             {
                 if (it.ProductId <= 0 || it.Qty <= 0) continue;
                 var p = await ProductByIdForQrAsync(it.ProductId, 1, true) ?? throw new InvalidOperationException("菜品已下架或不存在。");
+                if (!string.IsNullOrWhiteSpace(it.ComboParentLocalId)) it.ComboExtraPrice = await ComboExtraPriceTx(conn, tx, req.Items, it);
+                it.CondimentAmount = await CondimentAmountTx(conn, tx, it.CondimentText);
                 var row = new PendingItemDto
                 {
                     ProductId = p.ProductId,

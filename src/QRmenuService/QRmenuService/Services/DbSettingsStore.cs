@@ -182,7 +182,7 @@ public class DbSettingsStore
         try
         {
             var b = Convert.FromBase64String(raw);
-            var s = System.Text.Encoding.UTF8.GetString(b);
+            var s = new System.Text.UTF8Encoding(false, true).GetString(b);
             if (!string.IsNullOrEmpty(s)) return s;
         }
         catch
