@@ -1,256 +1,472 @@
 using Microsoft.Data.SqlClient;
 using QRmenuService.Models;
-using System.Data;
-using System.Data.Common;
-using System.Text.Json;
 
 namespace QRmenuService.Services;
 
 public partial class ObsarenRepository
 {
-    public async Task<int> EnsureHoldForDeskInternal(SqlConnection conn, SqlTransaction tx, int deskId, int userId)
+    private readonly SqlServerDb _db;
+    private readonly DbSettingsStore _settings;
+    private int _qrSchemaReady;
+    private readonly SemaphoreSlim _qrSchemaLock = new(1, 1);
+
+    public ObsarenRepository(SqlServerDb db, DbSettingsStore settings)
     {
-        var rows = await QueryTx(conn, tx, "SELECT TOP 1 h.HoldID, h.HoldNo FROM HoldHeader h WHERE h.DeskID=@d AND ISNULL(h.Status,0)=0 ORDER BY h.HoldID DESC", p => p.AddWithValue("@d", deskId));
-        var existing = rows.FirstOrDefault();
-        if (existing != null)
+        _db = db;
+        _settings = settings;
+    }
+
+    private static int I(object? v) => v is null ? 0 : Convert.ToInt32(v);
+    private static decimal D(object? v) => v is null ? 0m : Convert.ToDecimal(v);
+    private static string S(object? v) => v?.ToString() ?? "";
+    private static DateTime? T(object? v) => v is null ? null : Convert.ToDateTime(v);
+
+    private static string IMG(object? v)
+    {
+        if (v is not byte[] b || b.Length == 0) return "";
+        return Convert.ToBase64String(b);
+    }
+
+    private static decimal R2(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
+
+    private static HashSet<string> SplitIds(string? raw)
+    {
+        return (raw ?? "")
+            .Split(new[] { ',', ';', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(x => x.Trim())
+            .Where(x => x.Length > 0)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+    }
+
+    private static bool HasAnyId(string? raw, HashSet<string> ids)
+    {
+        return ids.Count > 0 && SplitIds(raw).Overlaps(ids);
+    }
+
+    public async Task<string> TestConnectionAsync()
+    {
+        var dbName = await _db.ScalarAsync("SELECT DB_NAME()");
+        return $"连接成功：{dbName}";
+    }
+
+    public async Task<string> GetStoreNameAsync()
+    {
+        try
         {
-            int holdId = I(existing["HoldID"]);
-            var existingHoldNo = S(existing["HoldNo"]);
-            await ExecuteTx(conn, tx, "UPDATE DeskTable SET CurrentHoldID=@h, CurrentHoldNo=@no, Status=CASE WHEN ISNULL(Status,0)=2 THEN 2 ELSE 1 END, OpenTime=ISNULL(OpenTime,GETDATE()), UpdateTime=GETDATE() WHERE DeskID=@d", p => { p.AddWithValue("@h", holdId); p.AddWithValue("@no", existingHoldNo); p.AddWithValue("@d", deskId); });
-            await ExecuteTx(conn, tx, "UPDATE HoldHeader SET UserID=@u, DeskID=@d, OpenTime=ISNULL(OpenTime,GETDATE()), LastAddTime=GETDATE() WHERE HoldID=@h", p => { p.AddWithValue("@u", userId); p.AddWithValue("@d", deskId); p.AddWithValue("@h", holdId); });
-            return holdId;
+            var name = await _db.ScalarAsync("SELECT TOP 1 ISNULL(StoreName,'') FROM dbo.ShopInfo");
+            return S(name);
         }
-
-        var deskRows = await QueryTx(conn, tx, "SELECT DeskNo, ZonaID, ZonaName, GuestCount, OpenTime FROM DeskTable WHERE DeskID=@d", p => p.AddWithValue("@d", deskId));
-        var desk = deskRows.FirstOrDefault() ?? throw new InvalidOperationException("找不到桌台。");
-        var holdNo = "H" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
-        await ExecuteTx(conn, tx, @"INSERT INTO HoldHeader(HoldNo, StoreID, UserID, HoldDateTime, Subtotal, DiscountRate, DiscountAmount, TaxTotal, GrandTotal, Status, Remark, ClientID, DeskID, DeskName, ZonaID, ZonaName, GuestCount, OpenTime, LastAddTime, OrderStatus)
-VALUES(@no, NULL, @u, GETDATE(), 0, 0, 0, 0, 0, 0, NULL, NULL, @d, @dn, @zid, @zn, @g, @ot, GETDATE(), 0)", p =>
+        catch
         {
-            p.AddWithValue("@no", holdNo); p.AddWithValue("@u", userId); p.AddWithValue("@d", deskId);
-            p.AddWithValue("@dn", S(desk["DeskNo"])); p.Add("@zid", SqlDbType.Int).Value = desk["ZonaID"] ?? DBNull.Value;
-            p.AddWithValue("@zn", S(desk["ZonaName"])); p.AddWithValue("@g", I(desk["GuestCount"])); p.AddWithValue("@ot", desk["OpenTime"] ?? DateTime.Now);
-        });
-        var idObj = await ScalarTx(conn, tx, "SELECT TOP 1 HoldID FROM HoldHeader WHERE HoldNo=@no AND DeskID=@d ORDER BY HoldID DESC", p => { p.AddWithValue("@no", holdNo); p.AddWithValue("@d", deskId); }) ?? throw new InvalidOperationException("INSERT 后没有查到 HoldID。");
-        var newHoldId = Convert.ToInt32(idObj);
-        await ExecuteTx(conn, tx, "UPDATE DeskTable SET CurrentHoldID=@h, CurrentHoldNo=@no, Status=1, OpenTime=ISNULL(OpenTime,GETDATE()), UpdateTime=GETDATE() WHERE DeskID=@d", p => { p.AddWithValue("@h", newHoldId); p.AddWithValue("@no", holdNo); p.AddWithValue("@d", deskId); });
-        return newHoldId;
-    }
-
-    private async Task<int> InsertPendingHoldDetail(SqlConnection conn, SqlTransaction tx, int holdId, string? userName, PendingItemDto item, int comboParentDetailId, bool hasComboMain, bool hasComboParent, bool hasComboGroup, bool hasComboExtra)
-    {
-        var nextNo = Convert.ToInt32(await ScalarTx(conn, tx, "SELECT ISNULL(MAX(OrderNo),0)+1 FROM HoldDetail WHERE HoldID=@h", p => p.AddWithValue("@h", holdId)) ?? 1);
-        var unit = R2(item.UnitPrice + item.CondimentAmount);
-        var total = R2(unit * item.Qty);
-        var subtotal = item.Tax == 0 ? total : R2(total / (1 + item.Tax / 100m));
-        var tax = R2(total - subtotal);
-        var cols = new List<string>();
-        var values = new List<string>();
-        if (hasComboMain) { cols.Add("IsComboMain"); values.Add("@cm"); }
-        if (hasComboParent) { cols.Add("ComboParentDetailID"); values.Add("@cp"); }
-        if (hasComboGroup) { cols.Add("ComboGroupName"); values.Add("@cg"); }
-        if (hasComboExtra) { cols.Add("ComboExtraPrice"); values.Add("@ce"); }
-        var extraCols = cols.Count == 0 ? "" : "," + string.Join(",", cols);
-        var extraVals = values.Count == 0 ? "" : "," + string.Join(",", values);
-        await ExecuteTx(conn, tx, $@"INSERT INTO HoldDetail(HoldID, OrderNo, ProductID, ProductName, ProductName2, Qty, UnitPrice, DiscountRate, TaxRate, LineSubtotal, LineTax, LineTotal, IsSentToKitchen, IsPrepared, ItemRemark, isprint, KitchenTaskCreated, ordertime, printer, camarero, ReturnTime, ReqRate, LineaReq, CostPrice, CondimentText{extraCols})
-VALUES(@h,@no,@pid,@pn,@pn2,@qty,@up,0,@taxrate,@sub,@ltax,@total,0,0,@remark,0,0,NULL,@printer,@user,NULL,0,0,0,@cond{extraVals})", p =>
-        {
-            p.AddWithValue("@h", holdId); p.AddWithValue("@no", nextNo); p.AddWithValue("@pid", item.ProductId); p.AddWithValue("@pn", item.ProductName ?? "");
-            p.AddWithValue("@pn2", string.IsNullOrWhiteSpace(item.ProductName2) ? DBNull.Value : item.ProductName2);
-            p.AddWithValue("@qty", item.Qty); p.AddWithValue("@up", unit); p.AddWithValue("@taxrate", item.Tax); p.AddWithValue("@sub", subtotal); p.AddWithValue("@ltax", tax); p.AddWithValue("@total", total);
-            p.AddWithValue("@remark", string.IsNullOrWhiteSpace(item.CondimentText) ? DBNull.Value : item.CondimentText);
-            p.AddWithValue("@printer", item.Printer ?? ""); p.AddWithValue("@user", userName ?? "");
-            p.AddWithValue("@cond", string.IsNullOrWhiteSpace(item.CondimentText) ? DBNull.Value : item.CondimentText);
-            if (hasComboMain) p.AddWithValue("@cm", item.IsComboMain == false ? 0 : 1);
-            if (hasComboParent) p.Add("@cp", SqlDbType.Int).Value = comboParentDetailId > 0 ? comboParentDetailId : DBNull.Value;
-            if (hasComboGroup) p.AddWithValue("@cg", string.IsNullOrWhiteSpace(item.ComboGroupName) ? DBNull.Value : item.ComboGroupName);
-            if (hasComboExtra) p.AddWithValue("@ce", item.ComboExtraPrice);
-        });
-        var idObj = await ScalarTx(conn, tx, "SELECT ISNULL(MAX(HoldDetailID),0) FROM HoldDetail WHERE HoldID=@h", p => p.AddWithValue("@h", holdId));
-        return Convert.ToInt32(idObj ?? 0);
-    }
-
-    private async Task RefreshTotals(SqlConnection conn, SqlTransaction tx, int holdId)
-    {
-        await ExecuteTx(conn, tx, @"UPDATE H SET Subtotal=ISNULL(X.Subtotal,0), TaxTotal=ISNULL(X.TaxTotal,0), GrandTotal=ISNULL(X.GrandTotal,0), LastAddTime=GETDATE() FROM HoldHeader H OUTER APPLY (SELECT SUM(ISNULL(LineSubtotal,0)) AS Subtotal, SUM(ISNULL(LineTax,0)) AS TaxTotal, SUM(ISNULL(LineTotal,0)) AS GrandTotal FROM HoldDetail WHERE HoldID=H.HoldID AND ReturnTime IS NULL) X WHERE H.HoldID=@h", p => p.AddWithValue("@h", holdId));
-    }
-
-    private async Task SyncDesk(SqlConnection conn, SqlTransaction tx, int holdId, int status)
-    {
-        await ExecuteTx(conn, tx, "UPDATE d SET d.Status=@s, d.CurrentHoldID=h.HoldID, d.CurrentHoldNo=h.HoldNo, d.OpenTime=ISNULL(d.OpenTime,h.OpenTime), d.UpdateTime=GETDATE() FROM DeskTable d INNER JOIN HoldHeader h ON h.DeskID=d.DeskID WHERE h.HoldID=@h", p => { p.AddWithValue("@s", status); p.AddWithValue("@h", holdId); });
-    }
-
-    private async Task TouchDesk(SqlConnection conn, SqlTransaction tx, int holdId)
-    {
-        await ExecuteTx(conn, tx, "UPDATE d SET d.UpdateTime=GETDATE(), d.OpenTime=ISNULL(d.OpenTime,h.OpenTime), d.CurrentHoldID=h.HoldID, d.CurrentHoldNo=h.HoldNo FROM DeskTable d INNER JOIN HoldHeader h ON h.DeskID=d.DeskID WHERE h.HoldID=@h", p => p.AddWithValue("@h", holdId));
-    }
-
-    private async Task QueueKitchenPrintTasks(SqlConnection conn, SqlTransaction tx, int holdId, string? userName)
-    {
-        await EnsureKitchenTaskCreatedColumnTx(conn, tx);
-        await EnsurePrintGroupPrinterColumnsTx(conn, tx);
-
-        var rows = await QueryTx(conn, tx, @"
-SELECT D.HoldDetailID,
-       D.ProductID,
-       D.OrderNo,
-       ISNULL(D.ProductName,'') AS ProductName,
-       ISNULL(D.Qty,0) AS Qty,
-       TRY_CONVERT(int,D.printer) AS PrintGroupID,
-       ISNULL(PG.GroupName,'') AS GroupName,
-       D.ordertime,
-       ISNULL(A.UserCode,'') AS UserCode,
-       ISNULL(D.ProductName2,'') AS ProductName2,
-       ISNULL(D.ItemRemark,'') AS ItemRemark,
-       ISNULL(D.CondimentText,'') AS CondimentText,
-       ISNULL(H.DeskName,'') AS DeskName,
-       ISNULL(H.ZonaName,'') AS ZonaName
-FROM HoldDetail D WITH (UPDLOCK, HOLDLOCK)
-INNER JOIN HoldHeader H ON H.HoldID=D.HoldID
-LEFT JOIN Articulo A ON A.ProductID=D.ProductID
-LEFT JOIN PrintGroup PG ON PG.PrintGroupID=TRY_CONVERT(int,D.printer)
-WHERE D.HoldID=@h
-  AND ISNULL(D.isprint,0)=1
-  AND ISNULL(D.KitchenTaskCreated,0)=0
-  AND D.ReturnTime IS NULL
-  AND ISNULL(D.ProductID,0)>0
-  AND ISNULL(TRY_CONVERT(int,D.printer),0)>0
-ORDER BY D.OrderNo,D.HoldDetailID", p => p.AddWithValue("@h", holdId));
-
-        if (rows.Count == 0) return;
-
-        var doneIds = rows
-            .Select(r => I(r["HoldDetailID"]))
-            .Where(x => x > 0)
-            .Distinct()
-            .ToList();
-
-        foreach (var id in doneIds)
-        {
-            await ExecuteTx(conn, tx,
-                "UPDATE HoldDetail SET KitchenTaskCreated=1 WHERE HoldDetailID=@id AND ISNULL(KitchenTaskCreated,0)=0",
-                p => p.AddWithValue("@id", id));
+            return "";
         }
+    }
 
-        var groupIds = rows.Select(r => I(r["PrintGroupID"])).Where(x => x > 0).Distinct().OrderBy(x => x).ToList();
-        var printersByGroup = new Dictionary<int, List<object>>();
-        if (groupIds.Count > 0 && await TableExistsTx(conn, tx, "PrintGroupPrinter"))
-        {
-            foreach (var groupId in groupIds)
+    public async Task<bool> ColumnExistsAsync(string table, string col, SqlTransaction? tx = null)
+    {
+        var v = await _db.ScalarAsync(
+            "SELECT COL_LENGTH(@t,@c)",
+            p =>
             {
-                var printerRowsForGroup = await QueryTx(conn, tx, "SELECT ID, PrintGroupID, ISNULL(PrinterName,'') AS PrinterName, ISNULL(Copies,1) AS Copies, ISNULL(PaperType,80) AS PaperType, ISNULL(PrintMode,1) AS PrintMode FROM PrintGroupPrinter WHERE PrintGroupID=@g AND ISNULL(PrinterName,'')<>'' ORDER BY ID", p => p.AddWithValue("@g", groupId));
-                printersByGroup[groupId] = printerRowsForGroup.Select<Dictionary<string, object?>, dynamic>(r => new
+                p.AddWithValue("@t", "dbo." + table);
+                p.AddWithValue("@c", col);
+            },
+            tx);
+        return v != null;
+    }
+
+    public async Task<bool> TableExistsAsync(string table)
+    {
+        var v = await _db.ScalarAsync(
+            "SELECT CASE WHEN OBJECT_ID(@t,'U') IS NULL THEN 0 ELSE 1 END",
+            p => p.AddWithValue("@t", "dbo." + table));
+        return I(v) == 1;
+    }
+
+    public async Task<List<UserDto>> ActiveUsersAsync()
+    {
+        var rows = await _db.QueryAsync(
+            "SELECT UserID, LoginName, FullName FROM Users WHERE ISNULL(IsActive,1)=1 ORDER BY UserID");
+        return rows.Select(r => new UserDto(I(r["UserID"]), S(r["LoginName"]), S(r["FullName"]))).ToList();
+    }
+
+    public async Task<UserDto?> LoginAsync(LoginRequest req)
+    {
+        var rows = await _db.QueryAsync(
+            "SELECT TOP 1 UserID, LoginName, FullName FROM Users WHERE ISNULL(IsActive,1)=1 AND LoginName=@u AND PasswordHash=@p",
+            p =>
+            {
+                p.AddWithValue("@u", req.LoginName);
+                p.AddWithValue("@p", req.Password);
+            });
+
+        var r = rows.FirstOrDefault();
+        return r == null ? null : new UserDto(I(r["UserID"]), S(r["LoginName"]), S(r["FullName"]));
+    }
+
+    public async Task<List<ZoneDto>> ZonesAsync()
+    {
+        var rows = await _db.QueryAsync(
+            "SELECT ZonaID, ZonaName, ISNULL(PriceLevel,1) AS PriceLevel FROM Zona WHERE ISNULL(Enabled,1)=1 ORDER BY ISNULL(SortOrder,0), ZonaID");
+        return rows.Select(r => new ZoneDto(I(r["ZonaID"]), S(r["ZonaName"]), I(r["PriceLevel"]))).ToList();
+    }
+
+    public async Task<int> DeskPriceLevelAsync(int deskId)
+    {
+        var v = await _db.ScalarAsync(
+            "SELECT TOP 1 ISNULL(z.PriceLevel,1) FROM DeskTable d LEFT JOIN Zona z ON z.ZonaID=d.ZonaID WHERE d.DeskID=@id",
+            p => p.AddWithValue("@id", deskId));
+        return Math.Max(1, Convert.ToInt32(v ?? 1));
+    }
+
+    public async Task<List<DeskDto>> DesksAsync(int? zonaId)
+    {
+        var rows = await _db.QueryAsync(@"
+SELECT
+    d.DeskID,
+    ISNULL(d.ZonaID,0) AS ZonaID,
+    ISNULL(d.DeskNo,'') AS DeskNo,
+    CASE WHEN h.HoldID IS NULL THEN 0 ELSE ISNULL(d.Status,1) END AS DeskStatus,
+    h.HoldID AS CurrentHoldID,
+    ISNULL(ut.UnpaidTotal,0) AS CurrentTotal,
+    ISNULL(CONVERT(varchar(5), d.OpenTime, 108),'') AS OpenTime,
+    ISNULL(d.ZonaName, ISNULL(z.ZonaName,'')) AS ZonaName
+FROM dbo.DeskTable d
+LEFT JOIN dbo.Zona z ON z.ZonaID = d.ZonaID
+LEFT JOIN (
+    SELECT DeskID, MAX(HoldID) AS HoldID
+    FROM dbo.HoldHeader
+    WHERE ISNULL(Status,0)=0
+    GROUP BY DeskID
+) hh ON hh.DeskID = d.DeskID
+LEFT JOIN dbo.HoldHeader h ON h.HoldID = hh.HoldID
+OUTER APPLY (
+    SELECT SUM(ISNULL(D.LineTotal,0)) AS UnpaidTotal
+    FROM dbo.HoldDetail D
+    LEFT JOIN dbo.HoldSplit S ON S.HoldID = D.HoldID AND S.SplitNo = ISNULL(D.SplitNo,1)
+    WHERE D.HoldID = h.HoldID
+      AND D.ReturnTime IS NULL
+      AND ISNULL(S.IsPaid,0)=0
+) ut
+WHERE ISNULL(d.Enabled,1)=1
+  AND (@z IS NULL OR ISNULL(d.ZonaID,0)=@z)
+  AND (ISNULL(d.IsDomicilioTemp,0)=0 OR h.HoldID IS NOT NULL)
+  AND (ISNULL(d.IsRealtimeTemp,0)=0 OR h.HoldID IS NOT NULL)
+ORDER BY ISNULL(z.SortOrder,0), ISNULL(d.SortOrder,0), d.DeskID",
+            p => p.Add("@z", System.Data.SqlDbType.Int).Value = zonaId is null ? DBNull.Value : zonaId);
+
+        return rows.Select(r =>
+        {
+            int deskId = I(r["DeskID"]);
+            int z = I(r["ZonaID"]);
+            string deskNo = S(r["DeskNo"]);
+            int status = I(r["DeskStatus"]);
+            int? holdId = r["CurrentHoldID"] is null ? null : I(r["CurrentHoldID"]);
+            decimal total = D(r["CurrentTotal"]);
+            string openTime = S(r["OpenTime"]);
+            return new DeskDto(
+                deskId,
+                z,
+                deskNo,
+                status,
+                holdId,
+                total,
+                openTime,
+                S(r["ZonaName"]));
+        }).ToList();
+    }
+
+    public async Task<List<DeskDto>> TransferableDesksAsync(int currentDeskId)
+    {
+        var rows = await _db.QueryAsync(@"
+SELECT
+    d.DeskID,
+    ISNULL(d.ZonaID,0) AS ZonaID,
+    ISNULL(d.DeskNo,'') AS DeskNo,
+    CASE WHEN h.HoldID IS NULL THEN 0 ELSE ISNULL(d.Status,1) END AS DeskStatus,
+    h.HoldID AS CurrentHoldID,
+    ISNULL(CONVERT(varchar(5), d.OpenTime, 108),'') AS OpenTime,
+    ISNULL(d.ZonaName, ISNULL(z.ZonaName,'')) AS ZonaName,
+    ISNULL(ut.UnpaidTotal,0) AS CurrentTotal
+FROM dbo.DeskTable d
+LEFT JOIN dbo.Zona z ON z.ZonaID = d.ZonaID
+LEFT JOIN (
+    SELECT DeskID, MAX(HoldID) AS HoldID
+    FROM dbo.HoldHeader
+    WHERE ISNULL(Status,0)=0
+    GROUP BY DeskID
+) hh ON hh.DeskID = d.DeskID
+LEFT JOIN dbo.HoldHeader h ON h.HoldID = hh.HoldID
+OUTER APPLY (
+    SELECT SUM(ISNULL(D.LineTotal,0)) AS UnpaidTotal
+    FROM dbo.HoldDetail D
+    LEFT JOIN dbo.HoldSplit S ON S.HoldID = D.HoldID AND S.SplitNo = ISNULL(D.SplitNo,1)
+    WHERE D.HoldID = h.HoldID
+      AND D.ReturnTime IS NULL
+      AND ISNULL(S.IsPaid,0)=0
+) ut
+WHERE ISNULL(d.Enabled,1)=1
+  AND d.DeskID<>@id
+  AND h.HoldID IS NULL
+  AND ISNULL(ut.UnpaidTotal,0)=0
+  AND (ISNULL(d.IsDomicilioTemp,0)=0)
+  AND (ISNULL(d.IsRealtimeTemp,0)=0)
+ORDER BY ISNULL(z.SortOrder,0), ISNULL(d.SortOrder,0), d.DeskID",
+            p => p.AddWithValue("@id", currentDeskId));
+
+        return rows.Select(r =>
+        {
+            int deskId = I(r["DeskID"]);
+            int z = I(r["ZonaID"]);
+            string deskNo = S(r["DeskNo"]);
+            int status = I(r["DeskStatus"]);
+            int? holdId = r["CurrentHoldID"] is null ? null : I(r["CurrentHoldID"]);
+            decimal total = D(r["CurrentTotal"]);
+            string openTime = S(r["OpenTime"]);
+            return new DeskDto(
+                deskId,
+                z,
+                deskNo,
+                status,
+                holdId,
+                total,
+                openTime,
+                S(r["ZonaName"]));
+        }).ToList();
+    }
+
+    public async Task TransferOpenHoldAsync(int fromDeskId, int toDeskId)
+    {
+        await using var conn = _db.CreateConnection();
+        await conn.OpenAsync();
+        await using var tx = (SqlTransaction)await conn.BeginTransactionAsync();
+        try
+        {
+            var holdRows = await QueryTx(conn, tx, @"
+SELECT TOP 1 h.HoldID, h.HoldNo, h.OpenTime, ISNULL(d.Status,1) AS DeskStatus
+FROM HoldHeader h
+LEFT JOIN DeskTable d ON d.DeskID=h.DeskID
+WHERE h.DeskID=@d AND ISNULL(h.Status,0)=0
+ORDER BY h.HoldID DESC",
+                p => p.AddWithValue("@d", fromDeskId));
+            if (holdRows.Count == 0)
+                throw new InvalidOperationException("当前桌台没有未结挂单，不能转台。");
+
+            var targetRows = await QueryTx(conn, tx, @"
+SELECT TOP 1
+    d.DeskID,
+    ISNULL(d.DeskNo,'') AS DeskNo,
+    ISNULL(d.ZonaID,0) AS ZonaID,
+    ISNULL(d.ZonaName, ISNULL(z.ZonaName,'')) AS ZonaName,
+    h.HoldID AS CurrentHoldID,
+    ISNULL(ut.UnpaidTotal,0) AS CurrentTotal
+FROM dbo.DeskTable d
+LEFT JOIN dbo.Zona z ON z.ZonaID=d.ZonaID
+LEFT JOIN (
+    SELECT DeskID, MAX(HoldID) AS HoldID
+    FROM dbo.HoldHeader
+    WHERE ISNULL(Status,0)=0
+    GROUP BY DeskID
+) hh ON hh.DeskID=d.DeskID
+LEFT JOIN dbo.HoldHeader h ON h.HoldID=hh.HoldID
+OUTER APPLY (
+    SELECT SUM(ISNULL(D.LineTotal,0)) AS UnpaidTotal
+    FROM dbo.HoldDetail D
+    LEFT JOIN dbo.HoldSplit S ON S.HoldID=D.HoldID AND S.SplitNo=ISNULL(D.SplitNo,1)
+    WHERE D.HoldID=h.HoldID
+      AND D.ReturnTime IS NULL
+      AND ISNULL(S.IsPaid,0)=0
+) ut
+WHERE d.DeskID=@to AND ISNULL(d.Enabled,1)=1",
+                p => p.AddWithValue("@to", toDeskId));
+            if (targetRows.Count == 0)
+                throw new InvalidOperationException("找不到目标桌台。");
+            var target = targetRows[0];
+            if (target["CurrentHoldID"] != null || D(target["CurrentTotal"]) > 0)
+                throw new InvalidOperationException("目标桌台不是空台，不能转台。");
+
+            var hold = holdRows[0];
+            int holdId = I(hold["HoldID"]);
+            string holdNo = S(hold["HoldNo"]);
+            DateTime openTime = T(hold["OpenTime"]) ?? DateTime.Now;
+            int fromStatus = I(hold["DeskStatus"]);
+            if (fromStatus <= 0) fromStatus = 1;
+
+            string deskNo = S(target["DeskNo"]);
+            int zonaId = I(target["ZonaID"]);
+            string zonaName = S(target["ZonaName"]);
+
+            await ExecuteTx(conn, tx, @"
+UPDATE HoldHeader
+SET DeskID=@to, DeskName=@dn, ZonaID=@zid, ZonaName=@zn, LastAddTime=GETDATE()
+WHERE HoldID=@h",
+                p =>
                 {
-                    ID = I(r["ID"]),
-                    PrinterName = S(r["PrinterName"]),
-                    Copies = Math.Max(1, I(r["Copies"])),
-                    PaperType = NormalizePaperType(I(r["PaperType"])),
-                    PrintMode = NormalizePrintMode(I(r["PrintMode"]))
-                }).ToList();
+                    p.AddWithValue("@to", toDeskId);
+                    p.AddWithValue("@dn", deskNo);
+                    p.AddWithValue("@zid", zonaId);
+                    p.AddWithValue("@zn", zonaName);
+                    p.AddWithValue("@h", holdId);
+                });
+
+            await ExecuteTx(conn, tx, @"
+UPDATE DeskTable
+SET Status=@st, CurrentHoldID=@h, CurrentHoldNo=@no, OpenTime=@ot, UpdateTime=GETDATE()
+WHERE DeskID=@to",
+                p =>
+                {
+                    p.AddWithValue("@st", fromStatus);
+                    p.AddWithValue("@h", holdId);
+                    p.AddWithValue("@no", holdNo);
+                    p.AddWithValue("@ot", openTime);
+                    p.AddWithValue("@to", toDeskId);
+                });
+
+            await ExecuteTx(conn, tx, @"
+UPDATE DeskTable
+SET Status=0, CurrentHoldID=NULL, CurrentHoldNo=NULL, OpenTime=NULL, UpdateTime=GETDATE()
+WHERE DeskID=@from",
+                p => p.AddWithValue("@from", fromDeskId));
+
+            await tx.CommitAsync();
+        }
+        catch
+        {
+            await tx.RollbackAsync();
+            throw;
+        }
+    }
+
+    public async Task<List<CategoryDto>> CategoriesAsync()
+    {
+        var rows = await _db.QueryAsync(@"
+SELECT C.ClaseID, ISNULL(C.ClaseName,'') AS ClaseName
+FROM dbo.Articuloclase C
+WHERE ISNULL(C.Activo,1)=1
+  AND EXISTS (
+      SELECT 1
+      FROM dbo.Articulo A
+      WHERE ISNULL(A.ShowInWebShop,0)=1
+        AND ISNULL(A.CategoryID,0)=C.ClaseID
+  )
+ORDER BY ISNULL(C.Orden,999999), C.ClaseID");
+        return rows.Select(r => new CategoryDto(I(r["ClaseID"]), S(r["ClaseName"]))).ToList();
+    }
+
+    private async Task<string> BuildPriceSelectAsync(string alias = "")
+    {
+        string pre = string.IsNullOrWhiteSpace(alias) ? "" : alias + ".";
+        var parts = new List<string>();
+        for (int i = 2; i <= 8; i++)
+            parts.Add($", ISNULL({pre}UnitPrice{i},0) AS UnitPrice{i}");
+        parts.Add($", ISNULL({pre}DomicilioPrice,0) AS DomicilioPrice");
+        return string.Join("", parts);
+    }
+
+    private static decimal PickPrice(Dictionary<string, object?> r, int priceLevel)
+    {
+        decimal basePrice = D(r["UnitPrice"]);
+        if (priceLevel >= 2 && priceLevel <= 8)
+        {
+            string key = $"UnitPrice{priceLevel}";
+            if (r.ContainsKey(key))
+            {
+                decimal p = D(r[key]);
+                if (p > 0) return p;
             }
         }
+        return basePrice;
+    }
 
-        var batchOrderTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        foreach (var group in rows.GroupBy(r => I(r["PrintGroupID"])).OrderBy(g => g.Key))
+    private static decimal PickDomicilioPrice(Dictionary<string, object?> r)
+    {
+        if (r.ContainsKey("DomicilioPrice"))
         {
-            var first = group.First();
-            var printGroupId = I(first["PrintGroupID"]);
-            var items = group.Select(r => new
-            {
-                id = I(r["HoldDetailID"]),
-                orderNo = I(r["OrderNo"]),
-                productId = I(r["ProductID"]),
-                qty = D(r["Qty"]),
-                userCode = S(r["UserCode"]),
-                productName = S(r["ProductName"]),
-                productName2 = S(r["ProductName2"]),
-                remark = string.IsNullOrWhiteSpace(S(r["CondimentText"])) ? S(r["ItemRemark"]) : S(r["CondimentText"])
-            }).ToList();
+            decimal p = D(r["DomicilioPrice"]);
+            if (p > 0) return p;
+        }
+        return D(r["UnitPrice"]);
+    }
 
-            if (!printersByGroup.TryGetValue(printGroupId, out var printers)) printers = new List<object>();
-            var json = JsonSerializer.Serialize(new
+    public async Task<List<ProductDto>> ProductsAsync(int categoryId, int priceLevel, string? keyword, int deskId = 0, string? excludeAllergens = "", bool domicilio = false)
+    {
+        string priceSelect = await BuildPriceSelectAsync();
+        string kw = (keyword ?? "").Trim();
+        var rows = await _db.QueryAsync(@"
+SELECT
+    ProductID,
+    ISNULL(UserCode,'') AS UserCode,
+    ISNULL(ProductName,'') AS ProductName,
+    ISNULL(Name2,'') AS Name2,
+    ISNULL(Remark,'') AS Remark,
+    ISNULL(UnitPrice,0) AS UnitPrice " + priceSelect + @",
+    ISNULL(Tax,0) AS Tax,
+    ISNULL(CategoryID,0) AS CategoryID,
+    CASE WHEN PrintGroupID IS NULL THEN '' ELSE CONVERT(nvarchar(50), PrintGroupID) END AS PrintGroupID,
+    ISNULL(RequireRemark,0) AS RequireRemark,
+    ISNULL(IsCombo,0) AS IsCombo,
+    Image,
+    ISNULL(CondimentCategory,'') AS CondimentCategory,
+    ISNULL(AllergenIDs,'') AS AllergenCodes
+FROM dbo.Articulo
+WHERE ISNULL(ShowInWebShop,0)=1
+  AND (@c=0 OR CategoryID=@c)
+  AND (@kw='' OR ISNULL(UserCode,'') LIKE @like OR ISNULL(ProductName,'') LIKE @like OR ISNULL(Name2,'') LIKE @like)
+ORDER BY ISNULL(UserCode,''), ProductID",
+            p =>
             {
-                printType = "kitchen",
-                orderType = "hold",
-                orderId = holdId,
-                itemId = 0,
-                printGroupId = printGroupId,
-                printGroupName = S(first["GroupName"]),
-                printers,
-                userName = string.IsNullOrWhiteSpace(userName) ? "管理员" : userName,
-                deskName = S(first["DeskName"]),
-                zonaName = S(first["ZonaName"]),
-                orderTime = batchOrderTime,
-                items
+                p.AddWithValue("@c", categoryId);
+                p.AddWithValue("@kw", kw);
+                p.AddWithValue("@like", "%" + kw + "%");
             });
-            await ExecuteTx(conn, tx, "INSERT INTO dbo.Printtask (Data, [Time]) VALUES (@Data, GETDATE())", p => p.AddWithValue("@Data", json));
-        }
-    }
 
-    private async Task EnsureKitchenTaskCreatedColumnTx(SqlConnection conn, SqlTransaction tx)
-    {
-        var exists = await ColumnExistsTx(conn, tx, "HoldDetail", "KitchenTaskCreated");
-        if (!exists)
+        Dictionary<int, decimal> sentMap = new();
+        if (deskId > 0)
         {
-            await ExecuteTx(conn, tx, @"
-ALTER TABLE dbo.HoldDetail
-ADD KitchenTaskCreated BIT NOT NULL
-CONSTRAINT DF_HoldDetail_KitchenTaskCreated DEFAULT(0)");
-
-            await ExecuteTx(conn, tx, @"
-UPDATE dbo.HoldDetail
-SET KitchenTaskCreated=1
-WHERE ISNULL(isprint,0)=1");
+            var sentRows = await _db.QueryAsync(@"
+SELECT D.ProductID, SUM(ISNULL(D.Qty,0)) AS SentQty
+FROM HoldDetail D
+INNER JOIN HoldHeader H ON H.HoldID=D.HoldID
+WHERE H.DeskID=@d AND ISNULL(H.Status,0)=0
+  AND D.ReturnTime IS NULL
+  AND ISNULL(D.isprint,0)=1
+GROUP BY D.ProductID",
+                p => p.AddWithValue("@d", deskId));
+            foreach (var r in sentRows)
+                sentMap[I(r["ProductID"])] = D(r["SentQty"]);
         }
-    }
 
-    private async Task SyncDeskByKitchenState(SqlConnection conn, SqlTransaction tx, int holdId)
-    {
-        var pendingObj = await ScalarTx(conn, tx, @"
-SELECT COUNT(1)
-FROM HoldDetail
-WHERE HoldID=@h
-  AND ReturnTime IS NULL
-  AND ISNULL(isprint,0)=0", p => p.AddWithValue("@h", holdId));
-        var pending = Convert.ToInt32(pendingObj ?? 0);
-        await SyncDesk(conn, tx, holdId, pending > 0 ? 1 : 2);
-    }
-
-    private static int NormalizePaperType(int value)
-    {
-        return value is 40 or 80 or 210 ? value : 80;
-    }
-
-    private static int NormalizePrintMode(int value)
-    {
-        return value == 2 ? 2 : 1;
-    }
-
-    private async Task EnsurePrintGroupPrinterColumnsTx(SqlConnection conn, SqlTransaction tx)
-    {
-        var exists = await TableExistsTx(conn, tx, "PrintGroupPrinter");
-        if (!exists) return;
-
-        var hasCopies = await ColumnExistsTx(conn, tx, "PrintGroupPrinter", "Copies");
-        if (!hasCopies)
+        HashSet<string> excludedAllergens = SplitIds(excludeAllergens);
+        if (excludedAllergens.Count > 0)
         {
-            await ExecuteTx(conn, tx, "ALTER TABLE dbo.PrintGroupPrinter ADD Copies INT NOT NULL CONSTRAINT DF_PrintGroupPrinter_Copies DEFAULT(1)");
+            rows = rows
+                .Where(r => !HasAnyId(S(r["AllergenCodes"]), excludedAllergens))
+                .ToList();
         }
 
-        var hasPaperType = await ColumnExistsTx(conn, tx, "PrintGroupPrinter", "PaperType");
-        if (!hasPaperType)
+        return rows.Select(r =>
         {
-            await ExecuteTx(conn, tx, "ALTER TABLE dbo.PrintGroupPrinter ADD PaperType INT NOT NULL CONSTRAINT DF_PrintGroupPrinter_PaperType DEFAULT(80)");
-        }
+            decimal unitPrice = domicilio ? PickDomicilioPrice(r) : PickPrice(r, priceLevel);
 
-        var hasMode = await ColumnExistsTx(conn, tx, "PrintGroupPrinter", "PrintMode");
-        if (!hasMode)
-        {
-            await ExecuteTx(conn, tx, "ALTER TABLE dbo.PrintGroupPrinter ADD PrintMode INT NOT NULL CONSTRAINT DF_PrintGroupPrinter_PrintMode DEFAULT(1)");
-        }
+            int productId = I(r["ProductID"]);
+            decimal sentQty = sentMap.TryGetValue(productId, out var q) ? q : 0m;
 
-        await ExecuteTx(conn, tx, "UPDATE dbo.PrintGroupPrinter SET Copies=1 WHERE ISNULL(Copies,0)<=0");
-        await ExecuteTx(conn, tx, "UPDATE dbo.PrintGroupPrinter SET PaperType=80 WHERE ISNULL(PaperType,0) NOT IN (40,80,210)");
-        await ExecuteTx(conn, tx, "UPDATE dbo.PrintGroupPrinter SET PrintMode=1 WHERE ISNULL(PrintMode,0) NOT IN (1,2)");
+            return new ProductDto(
+                productId,
+                S(r["UserCode"]),
+                S(r["ProductName"]),
+                S(r["Name2"]),
+                unitPrice,
+                D(r["Tax"]),
+                I(r["CategoryID"]),
+                S(r["PrintGroupID"]),
+                I(r["RequireRemark"]) == 1,
+                I(r["IsCombo"]) == 1,
+                IMG(r["Image"]),
+                sentQty,
+                S(r["CondimentCategory"]),
+                S(r["AllergenCodes"]),
+                S(r["Remark"]));
+        }).ToList();
     }
 }
