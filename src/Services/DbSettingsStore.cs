@@ -5,7 +5,7 @@ using Microsoft.Extensions.Configuration;
 namespace QRmenuService.Services;
 
 /// <summary>
-/// DB կարգավորումներ մի տեղում՝ dbconfig ֆայլից, appsettings-ի «Obsaren» բաժնից և Data/obsaren-settings.json-ից:
+/// 数据库设置集中在一处：来自 dbconfig 文件、appsettings 的 "Obsaren" 节和 Data/obsaren-settings.json。
 /// </summary>
 public class DbSettingsStore
 {
@@ -13,7 +13,7 @@ public class DbSettingsStore
     private readonly IWebHostEnvironment _env;
     private readonly string _file;
 
-    // Սերվիսի exe-ի թղթապանակը, իսկ եթե այն հայտնի չէ՝ BaseDirectory-ն:
+    // 服务 exe 所在文件夹，未知时用 BaseDirectory。
     private static string ExeDir
     {
         get
@@ -42,19 +42,18 @@ public class DbSettingsStore
     {
         lock (_lock)
         {
-            // 1) server/db/user/pass՝ dbconfig-ից
-            var nonDefault = ReadDbConfigSettings() ?? new Models.ObsarenSettings();
+            // 1) server/db/user/pass 来自 dbconfig
+            var p = ReadDbConfigSettings() ?? new Models.ObsarenSettings();
 
-            // 2) encrypt/trust/timeout՝ appsettings-ից
-            var staticP = _config.GetSection("Obsaren").Get<Models.ObsarenSettings>() ?? new Models.ObsarenSettings();
-            nonDefault.Encrypt = staticP.Encrypt;
-            nonDefault.TrustServerCertificate = staticP.TrustServerCertificate;
-            nonDefault.TimeoutSeconds = staticP.TimeoutSeconds <= 0 ? 5 : staticP.TimeoutSeconds;
+            // 2) encrypt/trust/timeout 来自 appsettings
+            var appSettings = _config.GetSection("Obsaren").Get<Models.ObsarenSettings>() ?? new Models.ObsarenSettings();
+            p.Encrypt = appSettings.Encrypt;
+            p.TrustServerCertificate = appSettings.TrustServerCertificate;
+            p.TimeoutSeconds = appSettings.TimeoutSeconds <= 0 ? 5 : appSettings.TimeoutSeconds;
 
-            // 3) տպիչի կարգավորումներ՝ appsettings-ից, ապա obsaren-settings.json-ից
-            var p = nonDefault;
-            p.BudgetPrinterPort = staticP.BudgetPrinterPort <= 0 ? 9100 : staticP.BudgetPrinterPort;
-            p.PaperWidthMm = staticP.PaperWidthMm <= 0 ? 80 : staticP.PaperWidthMm;
+            // 3) 打印机设置先来自 appsettings，再由 obsaren-settings.json 覆盖
+            p.BudgetPrinterPort = appSettings.BudgetPrinterPort <= 0 ? 9100 : appSettings.BudgetPrinterPort;
+            p.PaperWidthMm = appSettings.PaperWidthMm <= 0 ? 80 : appSettings.PaperWidthMm;
 
             if (File.Exists(_file))
             {
@@ -93,13 +92,13 @@ public class DbSettingsStore
         }
     }
 
-    /// <summary>Կարդում է dbconfig-ը (connection string կամ key=value տողեր) և վերադարձնում ObsarenSettings՝ server/db/user/pass.</summary>
+    /// <summary>读取 dbconfig（连接字符串或 key=value 行），返回含 server/db/user/pass 的 ObsarenSettings。</summary>
     private Models.ObsarenSettings? ReadDbConfigSettings()
     {
-        var dir = FindDbConfigPath();
-        if (string.IsNullOrWhiteSpace(dir) || !File.Exists(dir)) return null;
+        var path = FindDbConfigPath();
+        if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
 
-        var raw = File.ReadAllText(dir, System.Text.Encoding.UTF8).Trim();
+        var raw = File.ReadAllText(path, System.Text.Encoding.UTF8).Trim();
         try
         {
             if (raw.Contains("=", StringComparison.Ordinal) && raw.Contains(";", StringComparison.Ordinal))
@@ -125,7 +124,7 @@ public class DbSettingsStore
         catch { }
 
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var line in File.ReadAllLines(dir, System.Text.Encoding.UTF8))
+        foreach (var line in File.ReadAllLines(path, System.Text.Encoding.UTF8))
         {
             var t = line.Trim();
             if (t.Length == 0 || t.StartsWith("#") || t.StartsWith(";") || t.StartsWith("[")) continue;
@@ -152,7 +151,7 @@ public class DbSettingsStore
         };
     }
 
-    /// <summary>Ստուգաբանական գործառույթ՝ թե որ տեղում է գտնվում dbconfig ֆայլը (1-ին հաջողը վերադարձնում, եթե գտնվի).</summary>
+    /// <summary>调试用：返回找到的 dbconfig 文件路径（第一个存在的）。</summary>
     public string? GetDbConfigPathForDebug()
     {
         return FindDbConfigPath();
@@ -162,7 +161,7 @@ public class DbSettingsStore
     {
         var candidates = new List<string>();
         var exeDir = ExeDir;
-        var parent = Directory.GetParent(exeDir)?.FullName; // session folder
+        var parent = Directory.GetParent(exeDir)?.FullName; // 上一级文件夹
         if (!string.IsNullOrWhiteSpace(parent)) candidates.Add(Path.Combine(parent, "dbconfig"));
         candidates.Add(Path.Combine(exeDir, "dbconfig"));
         return candidates.Distinct(StringComparer.OrdinalIgnoreCase).FirstOrDefault(File.Exists);
@@ -177,7 +176,7 @@ public class DbSettingsStore
 
     private static string DecodePassword(string raw)
     {
-        // Base64-կոդավորված գաղտնաբառ, հակառակ դեպքում՝ բաց տեքստ:
+        // Base64 编码的密码，否则为明文。
         if (string.IsNullOrWhiteSpace(raw)) return "";
         try
         {
