@@ -23,8 +23,8 @@ namespace QRmenuService.Services
         private const string DeskZonaLineMarker = "[[DESK_ZONA]]";
         private const string ProductTextLineMarker = "[[PRODUCT_TEXT]]";
         private const string ProductDetailRowMarker = "[[PRODUCT_ROW]]";
-        private const int WAscii = 4;
-        private const int WWide = 7;
+        private const int AsciiWidthUnits = 4;
+        private const int WideWidthUnits = 7;
 
         public BudgetPrintService(DbSettingsStore settings, ObsarenRepository repo, SqlServerDb db)
         {
@@ -69,8 +69,8 @@ FROM ShopInfo ORDER BY ShopID")).FirstOrDefault();
             var zonaName = desk?["ZonaName"]?.ToString() ?? "";
             var cashier = lines.Select(x => x.Camarero).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
 
-            var rec = BuildQuoteReceiptText(shop, lines, zonaName, deskNo, cashier, productPrintSettings);
-            using Bitmap bmp = BuildBitmapFromReceiptText(rec, S(shop, "CurrencySymbol"), LogoBytes(shop), productPrintSettings);
+            var receiptText = BuildQuoteReceiptText(shop, lines, zonaName, deskNo, cashier, productPrintSettings);
+            using Bitmap bmp = BuildBitmapFromReceiptText(receiptText, S(shop, "CurrencySymbol"), LogoBytes(shop), productPrintSettings);
             byte[] data = BuildRasterPrintData(bmp);
             using var client = new TcpClient();
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
@@ -250,7 +250,7 @@ FROM ShopInfo ORDER BY ShopID")).FirstOrDefault();
                     }
                 }
 
-                // Product name row and optional product note rows: keep their own product lines and left edge.
+                // 产品名称行，以及可选的第二名称行和配料行。
                 sb.AppendLine(ProductTextLine(name));
                 if (productPrintSettings.PrintName2 && !string.IsNullOrWhiteSpace(name2))
                     sb.AppendLine(ProductTextLine(name2));
@@ -515,9 +515,9 @@ FROM ShopInfo ORDER BY ShopID")).FirstOrDefault();
         private static string CenterText(string? text) { if (string.IsNullOrEmpty(text)) return ""; text = text.Trim(); if (TextWidthUnits(text) >= 168) return text; int s = (168 - TextWidthUnits(text)) / 8; return new string(' ', Math.Max(0, s)) + text; }
         private static string LeftRightText(string? left, string? right) { left = (left ?? "").Trim(); right = (right ?? "").Trim(); int sp = ReceiptLineWidth - left.Length - right.Length; if (sp < 1) sp = 1; return left + new string(' ', sp) + right; }
         private static IEnumerable<string> WrapReceiptText(string? text, int width) { if (text == null) yield break; if (text.Length == 0) { yield return ""; yield break; } foreach (var raw in text.Replace("\r", "").Split('\n')) { if (raw.Length == 0) { yield return ""; continue; } foreach (var line in WrapTicketLine(raw, width)) yield return line; } }
-        private static IEnumerable<string> WrapTicketLine(string line, int width) { int maxUnits = width * WAscii; string s = (line ?? "").Replace("\t", " ").TrimEnd(); if (s.Length == 0) { yield return ""; yield break; } int cu = 0; var sb = new StringBuilder(); for (int i = 0; i < s.Length; i++) { char c = s[i]; int cp; int charLen; if (char.IsHighSurrogate(c) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1])) { cp = char.ConvertToUtf32(c, s[i + 1]); charLen = 2; } else { cp = c; charLen = 1; } int w = GetPrintWidthUnits(cp); if (sb.Length > 0 && cu + w > maxUnits) { yield return sb.ToString().TrimEnd(); sb.Clear(); cu = 0; if (cp == ' ') { if (charLen == 2) i++; continue; } } if (charLen == 2) { sb.Append(s[i]); sb.Append(s[i + 1]); i++; } else sb.Append((char)cp); cu += w; } if (sb.Length > 0) yield return sb.ToString().TrimEnd(); }
+        private static IEnumerable<string> WrapTicketLine(string line, int width) { int maxUnits = width * AsciiWidthUnits; string s = (line ?? "").Replace("\t", " ").TrimEnd(); if (s.Length == 0) { yield return ""; yield break; } int cu = 0; var sb = new StringBuilder(); for (int i = 0; i < s.Length; i++) { char c = s[i]; int cp; int charLen; if (char.IsHighSurrogate(c) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1])) { cp = char.ConvertToUtf32(c, s[i + 1]); charLen = 2; } else { cp = c; charLen = 1; } int w = GetPrintWidthUnits(cp); if (sb.Length > 0 && cu + w > maxUnits) { yield return sb.ToString().TrimEnd(); sb.Clear(); cu = 0; if (cp == ' ') { if (charLen == 2) i++; continue; } } if (charLen == 2) { sb.Append(s[i]); sb.Append(s[i + 1]); i++; } else sb.Append((char)cp); cu += w; } if (sb.Length > 0) yield return sb.ToString().TrimEnd(); }
         private static int TextWidthUnits(string? s) => (s ?? "").Sum(ch => GetPrintWidthUnits(ch));
-        private static int GetPrintWidthUnits(int cp) { if (cp <= 0x1F || cp == 0x7F) return 0; if (cp >= 0x1F300 && cp <= 0x1FAFF) return WWide; if (IsWide(cp)) return WWide; return WAscii; }
+        private static int GetPrintWidthUnits(int cp) { if (cp <= 0x1F || cp == 0x7F) return 0; if (cp >= 0x1F300 && cp <= 0x1FAFF) return WideWidthUnits; if (IsWide(cp)) return WideWidthUnits; return AsciiWidthUnits; }
         private static bool IsWide(int cp) { if (cp >= 0x4E00 && cp <= 0x9FFF) return true; if (cp >= 0x3400 && cp <= 0x4DBF) return true; if (cp >= 0xF900 && cp <= 0xFAFF) return true; if (cp >= 0x3040 && cp <= 0x30FF) return true; if (cp >= 0xAC00 && cp <= 0xD7AF) return true; if (cp >= 0xFF01 && cp <= 0xFF60) return true; if (cp >= 0xFFE0 && cp <= 0xFFE6) return true; if (cp >= 0x3000 && cp <= 0x303F) return true; if (cp >= 0x3200 && cp <= 0x32FF) return true; return false; }
         private static bool ToBoolSafe(object? v, bool defaultValue)
         {
