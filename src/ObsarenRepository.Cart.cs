@@ -45,9 +45,9 @@ WHERE DeskID=@d AND HoldID=@h",
         {
             bool hasImg = await ColumnExistsTx(conn, tx, "Articulo", "Image");
             var imgSel = hasImg ? ", A.Image" : ", CAST(NULL AS varbinary(max)) AS Image";
-            bool hasAg = await ColumnExistsTx(conn, tx, "Articulo", "AllergenIDs");
+            bool hasAllergens = await ColumnExistsTx(conn, tx, "Articulo", "AllergenIDs");
             var rows = await QueryTx(conn, tx, $@"
-SELECT C.*, {(hasAg ? "ISNULL(A.AllergenIDs,'')" : "''")} AS AllergenCodes {imgSel}
+SELECT C.*, {(hasAllergens ? "ISNULL(A.AllergenIDs,'')" : "''")} AS AllergenCodes {imgSel}
 FROM dbo.QRCart C
 LEFT JOIN dbo.Articulo A ON A.ProductID=C.ProductID
 WHERE C.DeskID=@d AND C.HoldID=@h

@@ -20,8 +20,8 @@ public partial class ObsarenRepository
         email = NormalizeEmail(email);
         if (!ValidDomicilioLogin(token, email)) throw new InvalidOperationException("请先使用邮箱验证码登录。");
 
-        var salesHasDomTime = await ColumnExistsAsync("SalesHeader", "SalesDateTime");
-        var salesTimeExpr = salesHasDomTime ? "s.SalesDateTime" : (await ColumnExistsAsync("SalesHeader", "CreateTime") ? "s.CreateTime" : "GETDATE()");
+        var salesHasDateTime = await ColumnExistsAsync("SalesHeader", "SalesDateTime");
+        var salesTimeExpr = salesHasDateTime ? "s.SalesDateTime" : (await ColumnExistsAsync("SalesHeader", "CreateTime") ? "s.CreateTime" : "GETDATE()");
 
         var salesHasHold = await ColumnExistsAsync("SalesHeader", "HoldID");
         var holdJoinForH = salesHasHold ? "LEFT JOIN dbo.HoldHeader h ON h.HoldID=s.HoldID" : "LEFT JOIN dbo.HoldHeader h ON 1=0";

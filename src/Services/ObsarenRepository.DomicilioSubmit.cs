@@ -8,13 +8,14 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Data.SqlClient;
 using QRmenuService.Models;
 
 namespace QRmenuService.Services;
 
 public partial class ObsarenRepository
 {
-    private async Task<int> EnsureDomicilioAddressTx(Microsoft.Data.SqlClient.SqlConnection conn, Microsoft.Data.SqlClient.SqlTransaction tx, int customerId, DomicilioSubmitOrderRequest req)
+    private async Task<int> EnsureDomicilioAddressTx(SqlConnection conn, SqlTransaction tx, int customerId, DomicilioSubmitOrderRequest req)
     {
         if (req.OrderType.Equals("pickup", StringComparison.OrdinalIgnoreCase)) return 0;
         var zoneRows = await QueryTx(conn, tx,
@@ -32,8 +33,7 @@ public partial class ObsarenRepository
         {
             var existed = await QueryTx(conn, tx, "SELECT TOP 1 AddressID FROM dbo.DomicilioAddress WHERE AddressID=@a AND CustomerID=@c AND ISNULL(Enabled,1)=1",
                 p => { p.AddWithValue("@a", req.AddressId); p.AddWithValue("@c", customerId); });
-            var e = existed.FirstOrDefault();
-            if (e != null) return req.AddressId;
+            if (existed.Count > 0) return req.AddressId;
         }
 
         await ExecuteTx(conn, tx, @"INSERT INTO dbo.DomicilioAddress(CustomerID, AddressText, Remark, IsDefault, Enabled, CreateTime, ZoneID, PostCode, StreetName, StreetNo)
@@ -52,7 +52,7 @@ VALUES(@c,@a,@r,0,1,GETDATE(),@z,@pc,@sn,@no)",
         return Convert.ToInt32(idObj ?? 0);
     }
 
-    private async Task<Dictionary<string, object?>> GetDomicilioZoneTx(Microsoft.Data.SqlClient.SqlConnection conn, Microsoft.Data.SqlClient.SqlTransaction tx, int zoneId)
+    private async Task<Dictionary<string, object?>> GetDomicilioZoneTx(SqlConnection conn, SqlTransaction tx, int zoneId)
     {
         var zoneRows = await QueryTx(conn, tx,
             "SELECT TOP 1 ZoneID, ISNULL(ZoneName,'') AS ZoneName, ISNULL(PostCode,'') AS PostCode, ISNULL(DeliveryFee,0) AS DeliveryFee FROM dbo.DomicilioAddressZone WHERE ZoneID=@z AND ISNULL(IsActive,1)=1",
@@ -80,7 +80,7 @@ VALUES(@c,@a,@r,0,1,GETDATE(),@z,@pc,@sn,@no)",
         parts.Add(value);
     }
 
-    private async Task<string> BuildDomicilioAddressTitleTx(Microsoft.Data.SqlClient.SqlConnection conn, Microsoft.Data.SqlClient.SqlTransaction tx, int addressId, string fallbackAddress)
+    private async Task<string> BuildDomicilioAddressTitleTx(SqlConnection conn, SqlTransaction tx, int addressId, string fallbackAddress)
     {
         fallbackAddress = CleanDomicilioAddressPart(fallbackAddress);
         if (addressId <= 0) return fallbackAddress;
@@ -130,15 +130,15 @@ WHERE a.AddressID=@a",
         return digits.Substring(digits.Length - count);
     }
 
-    private async Task<int> EnsureDomicilioDeskTx(Microsoft.Data.SqlClient.SqlConnection conn, Microsoft.Data.SqlClient.SqlTransaction tx, string deskNo, int? customerId, int? addressId)
+    private async Task<int> EnsureDomicilioDeskTx(SqlConnection conn, SqlTransaction tx, string deskNo, int? customerId, int? addressId)
     {
         int zonaId = 0;
         string zonaName = "Domicilio";
-        var zons = await QueryTx(conn, tx, "SELECT TOP 1 ZonaID, ISNULL(ZonaName,'Domicilio') AS ZonaName FROM dbo.Zona WHERE ZonaName=N'Domicilio' OR ZonaName=N'外卖' ORDER BY ZonaID", null);
-        if (zons.Count > 0)
+        var zones = await QueryTx(conn, tx, "SELECT TOP 1 ZonaID, ISNULL(ZonaName,'Domicilio') AS ZonaName FROM dbo.Zona WHERE ZonaName=N'Domicilio' OR ZonaName=N'外卖' ORDER BY ZonaID", null);
+        if (zones.Count > 0)
         {
-            zonaId = I(zons[0]["ZonaID"]);
-            zonaName = S(zons[0]["ZonaName"]);
+            zonaId = I(zones[0]["ZonaID"]);
+            zonaName = S(zones[0]["ZonaName"]);
         }
 
         var cols = new List<string> { "DeskNo", "Status", "CreateTime", "UpdateTime" };
@@ -156,13 +156,13 @@ WHERE a.AddressID=@a",
             p.AddWithValue("@no", deskNo);
             p.AddWithValue("@zid", zonaId);
             p.AddWithValue("@zn", zonaName);
-            p.Add("@cid", SqlDbType.Int).Value = customerId.HasValue ? (object)customerId.Value : DBNull.Value;
-            p.Add("@aid", SqlDbType.Int).Value = addressId.HasValue ? (object)addressId.Value : DBNull.Value;
+            p.Add("@cid", SqlDbType.Int).Value = customerId.HasValue ? customerId.Value : DBNull.Value;
+            p.Add("@aid", SqlDbType.Int).Value = addressId.HasValue ? addressId.Value : DBNull.Value;
         });
         return Convert.ToInt32(id ?? 0);
     }
 
-    private async Task<string> NextDomicilioOrderNoTx(Microsoft.Data.SqlClient.SqlConnection conn, Microsoft.Data.SqlClient.SqlTransaction tx)
+    private async Task<string> NextDomicilioOrderNoTx(SqlConnection conn, SqlTransaction tx)
     {
         string prefix = "D" + DateTime.Now.ToString("yyyyMMdd");
         var maxObj = await ScalarTx(conn, tx, @"SELECT MAX(DomicilioOrderNo) FROM (
@@ -193,8 +193,7 @@ WHERE a.AddressID=@a",
 
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
-        await using var ts = await conn.BeginTransactionAsync(IsolationLevel.Serializable);
-        var tx = (Microsoft.Data.SqlClient.SqlTransaction)ts;
+        await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(IsolationLevel.Serializable);
         try
         {
             int customerId = await EnsureDomicilioCustomerTx(conn, tx, email, phone, name);
@@ -221,7 +220,7 @@ WHERE a.AddressID=@a",
                     p.AddWithValue("@no", orderNo);
                     p.AddWithValue("@typ", orderType);
                     p.AddWithValue("@cid", customerId);
-                    p.Add("@aid", SqlDbType.Int).Value = addressId > 0 ? (object)addressId : DBNull.Value;
+                    p.Add("@aid", SqlDbType.Int).Value = addressId > 0 ? addressId : DBNull.Value;
                     p.AddWithValue("@e", email);
                     p.AddWithValue("@p", phone);
                     p.AddWithValue("@addr", string.IsNullOrWhiteSpace(addressText) ? DBNull.Value : addressText);
@@ -241,18 +240,18 @@ WHERE a.AddressID=@a",
             foreach (var it in req.Items)
             {
                 if (it.ProductId <= 0 || it.Qty <= 0) continue;
-                var p = await ProductByIdForQrAsync(it.ProductId, 1, true) ?? throw new InvalidOperationException("菜品已下架或不存在。");
+                var product = await ProductByIdForQrAsync(it.ProductId, 1, true) ?? throw new InvalidOperationException("菜品已下架或不存在。");
                 if (!string.IsNullOrWhiteSpace(it.ComboParentLocalId)) it.ComboExtraPrice = await ComboExtraPriceTx(conn, tx, req.Items, it);
                 it.CondimentAmount = await CondimentAmountTx(conn, tx, it.CondimentText);
                 var row = new PendingItemDto
                 {
-                    ProductId = p.ProductId,
-                    ProductName = p.ProductName,
-                    ProductName2 = p.ProductName2,
+                    ProductId = product.ProductId,
+                    ProductName = product.ProductName,
+                    ProductName2 = product.ProductName2,
                     Qty = it.Qty,
-                    UnitPrice = string.IsNullOrWhiteSpace(it.ComboParentLocalId) ? p.Price : it.ComboExtraPrice,
-                    Tax = p.Tax,
-                    Printer = p.Printer,
+                    UnitPrice = string.IsNullOrWhiteSpace(it.ComboParentLocalId) ? product.Price : it.ComboExtraPrice,
+                    Tax = product.Tax,
+                    Printer = product.Printer,
                     CondimentText = it.CondimentText,
                     CondimentAmount = it.CondimentAmount,
                     IsComboMain = it.IsComboMain,
@@ -302,12 +301,11 @@ public async Task<object> DomicilioSaveAddressAsync(DomicilioSaveAddressRequest 
 
     await using var conn = _db.CreateConnection();
     await conn.OpenAsync();
-    await using var ts = await conn.BeginTransactionAsync(IsolationLevel.Serializable);
-    var tx = (Microsoft.Data.SqlClient.SqlTransaction)ts;
+    await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(IsolationLevel.Serializable);
     try
     {
         int customerId = await EnsureDomicilioCustomerTx(conn, tx, email, phone, name);
-        var fakeRequest = new DomicilioSubmitOrderRequest
+        var addressRequest = new DomicilioSubmitOrderRequest
         {
             OrderType = "delivery",
             AddressId = req.AddressId,
@@ -318,7 +316,7 @@ public async Task<object> DomicilioSaveAddressAsync(DomicilioSaveAddressRequest 
             AddressText = req.AddressText,
             AddressRemark = req.AddressRemark
         };
-        int addressId = await EnsureDomicilioAddressTx(conn, tx, customerId, fakeRequest);
+        int addressId = await EnsureDomicilioAddressTx(conn, tx, customerId, addressRequest);
         await tx.CommitAsync();
         return new { addressId };
     }
@@ -355,8 +353,7 @@ public async Task<object> DomicilioUpdatePhoneAsync(DomicilioUpdatePhoneRequest 
 
     await using var conn = _db.CreateConnection();
     await conn.OpenAsync();
-    await using var ts = await conn.BeginTransactionAsync(IsolationLevel.Serializable);
-    var tx = (Microsoft.Data.SqlClient.SqlTransaction)ts;
+    await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(IsolationLevel.Serializable);
     try
     {
         int customerId = await EnsureDomicilioCustomerTx(conn, tx, email, phone, name);

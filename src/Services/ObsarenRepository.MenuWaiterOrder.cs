@@ -22,7 +22,7 @@ public partial class ObsarenRepository
         bool hasCategoryID = await ColumnExistsAsync("Articulo", "CategoryID");
         bool hasClaseID = await ColumnExistsAsync("Articulo", "ClaseID");
         string catExpr = hasCategoryID ? "CategoryID" : (hasClaseID ? "ClaseID" : "0");
-        if (catExpr == "0") catExpr = "0"; else catExpr = "A." + catExpr;
+        if (catExpr != "0") catExpr = "A." + catExpr;
         string img = hasImage ? ", A.Image" : ", CAST(NULL AS varbinary(max)) AS Image";
         string condimentCategory = hasCondimentCategory ? ", ISNULL(A.CondimentCategory,'') AS CondimentCategory" : ", '' AS CondimentCategory";
         string priceSelect = await BuildPriceSelectAsync("A");

@@ -112,12 +112,12 @@ END", null);
             await EnsureQrConfigColumnTx(conn, tx, "CreateTime", "DATETIME NOT NULL CONSTRAINT DF_QRconfig_CreateTime2 DEFAULT(GETDATE())");
             await EnsureQrConfigColumnTx(conn, tx, "UpdateTime", "DATETIME NULL");
 
-            var ckp = await ColumnExistsTx(conn, tx, "DeskTable", "QRurl");
-            if (!ckp) await ExecuteTx(conn, tx, "ALTER TABLE dbo.DeskTable ADD QRurl NVARCHAR(1000) NULL", null);
-            var cks = await ColumnExistsTx(conn, tx, "DeskTable", "QRCartVersion");
-            if (!cks) await ExecuteTx(conn, tx, "ALTER TABLE dbo.DeskTable ADD QRCartVersion INT NOT NULL CONSTRAINT DF_DeskTable_QRCartVersion DEFAULT(0)", null);
-            var ckv = await ColumnExistsTx(conn, tx, "DeskTable", "QRCartUpdateTime");
-            if (!ckv) await ExecuteTx(conn, tx, "ALTER TABLE dbo.DeskTable ADD QRCartUpdateTime DATETIME NULL", null);
+            var hasQrUrl = await ColumnExistsTx(conn, tx, "DeskTable", "QRurl");
+            if (!hasQrUrl) await ExecuteTx(conn, tx, "ALTER TABLE dbo.DeskTable ADD QRurl NVARCHAR(1000) NULL", null);
+            var hasCartVersion = await ColumnExistsTx(conn, tx, "DeskTable", "QRCartVersion");
+            if (!hasCartVersion) await ExecuteTx(conn, tx, "ALTER TABLE dbo.DeskTable ADD QRCartVersion INT NOT NULL CONSTRAINT DF_DeskTable_QRCartVersion DEFAULT(0)", null);
+            var hasCartUpdateTime = await ColumnExistsTx(conn, tx, "DeskTable", "QRCartUpdateTime");
+            if (!hasCartUpdateTime) await ExecuteTx(conn, tx, "ALTER TABLE dbo.DeskTable ADD QRCartUpdateTime DATETIME NULL", null);
 
             await EnsureDomicilioSchemaTx(conn, tx);
             await EnsureQrCartSchemaTx(conn, tx);
@@ -197,8 +197,8 @@ WHERE EXISTS(SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA='dbo' A
 
     private async Task EnsureQrConfigColumnTx(SqlConnection conn, SqlTransaction tx, string col, string definition)
     {
-        var ck = await ColumnExistsTx(conn, tx, "QRconfig", col);
-        if (!ck)
+        var exists = await ColumnExistsTx(conn, tx, "QRconfig", col);
+        if (!exists)
             await ExecuteTx(conn, tx, $"ALTER TABLE dbo.QRconfig ADD {col} {definition}", null);
     }
 

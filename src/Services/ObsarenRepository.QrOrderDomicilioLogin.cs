@@ -52,17 +52,17 @@ public partial class ObsarenRepository
                 bool hasComboGroup = await ColumnExistsTx(conn, tx, "HoldDetail", "ComboGroupName");
                 bool hasComboExtra = await ColumnExistsTx(conn, tx, "HoldDetail", "ComboExtraPrice");
 
-                var map = new Dictionary<int, int>();
+                var detailIdByCartId = new Dictionary<int, int>();
                 var detailIds = new List<int>();
                 foreach (var r in rows)
                 {
                     int parent = 0;
-                    if (r["ComboParentCartID"] != null && map.TryGetValue(I(r["ComboParentCartID"]), out int p)) parent = p;
-                    int did = await InsertQrCartHoldDetail(conn, tx, pageHoldId, r, parent, hasComboMain, hasComboParent, hasComboGroup, hasComboExtra);
-                    if (did > 0)
+                    if (r["ComboParentCartID"] != null && detailIdByCartId.TryGetValue(I(r["ComboParentCartID"]), out int p)) parent = p;
+                    int detailId = await InsertQrCartHoldDetail(conn, tx, pageHoldId, r, parent, hasComboMain, hasComboParent, hasComboGroup, hasComboExtra);
+                    if (detailId > 0)
                     {
-                        map[I(r["CartID"])] = did;
-                        detailIds.Add(did);
+                        detailIdByCartId[I(r["CartID"])] = detailId;
+                        detailIds.Add(detailId);
                     }
                 }
                 await ExecuteTx(conn, tx, "DELETE FROM dbo.QRCart WHERE DeskID=@d AND HoldID=@h", p => { p.AddWithValue("@d", req.DeskId); p.AddWithValue("@h", pageHoldId); });
@@ -137,8 +137,8 @@ VALUES(@h,@no,@pid,@pn,@pn2,@split,@qty,@up,@dr,@taxrate,@sub,@ltax,@total,0,0,@
             if (hasComboGroup) p.Add("@cg", SqlDbType.NVarChar, 100).Value = string.IsNullOrWhiteSpace(S(r["ComboGroupName"])) ? DBNull.Value : S(r["ComboGroupName"]);
             if (hasComboExtra) p.AddWithValue("@ce", D(r["ComboExtraPrice"]));
         });
-        object? did = await ScalarTx(conn, tx, "SELECT ISNULL(MAX(HoldDetailID),0) FROM HoldDetail WHERE HoldID=@h", p => { p.AddWithValue("@h", holdId); });
-        return Convert.ToInt32(did ?? 0);
+        object? idObj = await ScalarTx(conn, tx, "SELECT ISNULL(MAX(HoldDetailID),0) FROM HoldDetail WHERE HoldID=@h", p => { p.AddWithValue("@h", holdId); });
+        return Convert.ToInt32(idObj ?? 0);
     }
 
     private static string EncryptQrSecret(string? plain)
@@ -184,8 +184,8 @@ VALUES(@h,@no,@pid,@pn,@pn2,@split,@qty,@up,@dr,@taxrate,@sub,@ltax,@total,0,0,@
     private static string NewDomicilioToken(string? email)
     {
         email = NormalizeEmail(email);
-        using var sha = new System.Security.Cryptography.HMACSHA256(_domicilioTokenKey);
-        var bytes = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("OBSAREN_QRMENU_DOMICILIO_LOGIN_V1|" + email));
+        using var hmac = new System.Security.Cryptography.HMACSHA256(_domicilioTokenKey);
+        var bytes = hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes("OBSAREN_QRMENU_DOMICILIO_LOGIN_V1|" + email));
         return Convert.ToHexString(bytes).ToLowerInvariant();
     }
 
@@ -373,11 +373,11 @@ ORDER BY ISNULL(a.IsDefault,0) DESC, a.AddressID DESC", p => p.AddWithValue("@e"
             });
             return id;
         }
-        var sameDay = await QueryTx(conn, tx, "SELECT TOP 1 CustomerID FROM dbo.DomicilioCustomer WHERE Phone=@p AND ISNULL(Email,'')='' ORDER BY CustomerID DESC", p => p.AddWithValue("@p", phone));
-        var same = sameDay.FirstOrDefault();
-        if (same != null)
+        var samePhoneRows = await QueryTx(conn, tx, "SELECT TOP 1 CustomerID FROM dbo.DomicilioCustomer WHERE Phone=@p AND ISNULL(Email,'')='' ORDER BY CustomerID DESC", p => p.AddWithValue("@p", phone));
+        var samePhone = samePhoneRows.FirstOrDefault();
+        if (samePhone != null)
         {
-            int id = I(same["CustomerID"]);
+            int id = I(samePhone["CustomerID"]);
             await ExecuteTx(conn, tx, "UPDATE dbo.DomicilioCustomer SET Email=@e, CustomerName=CASE WHEN @n<>'' THEN @n ELSE CustomerName END, UpdateTime=GETDATE() WHERE CustomerID=@id AND ISNULL(Email,'')=''", p =>
             {
                 p.AddWithValue("@e", email);
@@ -392,7 +392,7 @@ ORDER BY ISNULL(a.IsDefault,0) DESC, a.AddressID DESC", p => p.AddWithValue("@e"
             p.AddWithValue("@n", name);
             p.AddWithValue("@e", email);
         });
-        object? sid = await ScalarTx(conn, tx, "SELECT ISNULL(MAX(CustomerID),0) FROM dbo.DomicilioCustomer WHERE Email=@e", p => p.AddWithValue("@e", email));
-        return Convert.ToInt32(sid ?? 0);
+        object? idObj = await ScalarTx(conn, tx, "SELECT ISNULL(MAX(CustomerID),0) FROM dbo.DomicilioCustomer WHERE Email=@e", p => p.AddWithValue("@e", email));
+        return Convert.ToInt32(idObj ?? 0);
     }
 }

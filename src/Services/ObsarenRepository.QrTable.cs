@@ -81,7 +81,7 @@ UPDATE dbo.QRconfig SET CloudUrl=@u, UpdateTime=GETDATE() WHERE ID=1
     {
         await EnsureQrSchemaAsync();
         var cfg = await GetQrConfigAsync();
-        var audit = NormalizeQrBase(cfg.CloudUrl);
+        var baseUrl = NormalizeQrBase(cfg.CloudUrl);
 
         if (deskId == -1)
         {
@@ -91,7 +91,7 @@ UPDATE dbo.QRconfig SET CloudUrl=@u, UpdateTime=GETDATE() WHERE ID=1
                 ZonaId = 0,
                 ZonaName = "",
                 DeskNo = "自选",
-                QrUrl = string.IsNullOrWhiteSpace(audit) ? "" : audit + "/QRmenu/index.html?mode=self",
+                QrUrl = string.IsNullOrWhiteSpace(baseUrl) ? "" : baseUrl + "/QRmenu/index.html?mode=self",
                 IsVirtual = true
             };
         }
@@ -104,7 +104,7 @@ UPDATE dbo.QRconfig SET CloudUrl=@u, UpdateTime=GETDATE() WHERE ID=1
                 ZonaId = 0,
                 ZonaName = "",
                 DeskNo = "Domicilio",
-                QrUrl = string.IsNullOrWhiteSpace(audit) ? "" : audit + "/QRmenu/index.html?mode=domicilio",
+                QrUrl = string.IsNullOrWhiteSpace(baseUrl) ? "" : baseUrl + "/QRmenu/index.html?mode=domicilio",
                 IsVirtual = true
             };
         }
@@ -348,7 +348,7 @@ WHERE ISNULL(d.Enabled,1)=1
         {
             await ExecuteTx(conn, tx, "DELETE FROM dbo.QRCart WHERE DeskID=@d", p => p.AddWithValue("@d", req.DeskId));
             await BumpQrCartVersionTx(conn, tx, req.DeskId);
-            var holdId = await EnsureHoldForDeskInternal(conn, tx, req.DeskId, 1);
+            await EnsureHoldForDeskInternal(conn, tx, req.DeskId, 1);
             await tx.CommitAsync();
         }
         catch
