@@ -51,15 +51,13 @@ public static class AppLog
                     return;
 
                 var keepLines = new List<string>();
-                DateTime? currentLineTime = null;
                 var currentKeep = true;
 
                 foreach (var line in lines)
                 {
                     if (TryParseLineTime(line, out var t))
                     {
-                        currentLineTime = t;
-                        currentKeep = currentLineTime.Value >= cutoff;
+                        currentKeep = t >= cutoff;
                     }
 
                     if (currentKeep)
